@@ -1,0 +1,91 @@
+using System;
+
+namespace Cmd4Printer.Documents;
+
+/// <summary>Several documents behind one page list.</summary>
+public sealed class CompositeDocument : IDocument
+{
+    /// <summary>
+    /// The page map lists every page in part order. For example, parts with 2 and 3 pages give
+    /// global pages 0 to 4, and page 2 maps to the second part's page 0.
+    /// </summary>
+    private readonly System.Collections.Generic.List<IDocument> _parts;
+    private readonly System.Collections.Generic.List<(IDocument Doc, int Index)> _map = new();
+    private readonly System.Collections.Generic.List<string> _cleanup;
+
+    public System.Collections.Generic.List<string> PartErrors { get; } = new();
+
+    public string Engine { get; }
+    public System.Collections.Generic.IReadOnlyList<IDocument> Parts => _parts;
+
+    /// <summary>
+    /// Takes ownership of the parts and the cleanup paths. Both are released in Dispose.
+    /// </summary>
+    public CompositeDocument(string engine, System.Collections.Generic.List<IDocument> parts,
+        System.Collections.Generic.List<string> cleanup = null)
+    {
+        Engine = engine;
+        _parts = parts;
+        _cleanup = cleanup ?? new System.Collections.Generic.List<string>();
+        foreach (var p in parts)
+        {
+            for (int i = 0; i < p.PageCount; i++)
+            {
+                _map.Add((p, i));
+            }
+        }
+
+        // A composite with no pages is rejected, so callers can rely on PageCount being at least
+        // 1.
+        if (_map.Count == 0)
+        {
+            throw new DocumentException("PAGE_RANGE_EMPTY", "no printable parts", null);
+        }
+    }
+
+    public int PageCount => _map.Count;
+
+    public bool IsRaw => false;
+
+    public byte[] RawData => null;
+
+    public System.Drawing.SizeF GetPageSize(int index) => _map[index].Doc.GetPageSize(_map[index].Index);
+
+    public void Render(int index, IntPtr hdc, System.Drawing.RectangleF target) => _map[index].Doc.Render(_map[index].Index, hdc, target);
+
+    /// <summary>
+    /// Exposes which part and local page a global index comes from. The index is not range-checked
+    /// here.
+    /// </summary>
+    public (IDocument Doc, int Index) Resolve(int index) => _map[index];
+
+    public void Dispose()
+    {
+        // Parts are disposed before their temporary files are deleted, so open handles do not
+        // block the deletion.
+        foreach (var p in _parts)
+        {
+            p.Dispose();
+        }
+
+        foreach (var t in _cleanup)
+        {
+            // Cleanup is best effort. A path that cannot be deleted is skipped so the remaining
+            // paths are still processed.
+            try
+            {
+                if (System.IO.Directory.Exists(t))
+                {
+                    System.IO.Directory.Delete(t, true);
+                }
+                else if (System.IO.File.Exists(t))
+                {
+                    System.IO.File.Delete(t);
+                }
+            }
+            catch
+            {
+            }
+        }
+    }
+}

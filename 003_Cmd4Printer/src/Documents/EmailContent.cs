@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+using MimeKit;
+using MsgReader.Outlook;
+
+namespace Cmd4Printer.Documents
+{
+    /// <summary>Email message content prepared for rendering.</summary>
+    public sealed class EmailContent
+    {
+        /// <summary>
+        /// Path of the rendered message body.
+        /// </summary>
+        public string HtmlFile;
+        public List<string> Attachments = new List<string>();
+    }
+}
