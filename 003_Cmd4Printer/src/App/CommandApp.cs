@@ -26,7 +26,7 @@ namespace Cmd4Printer.App
         /// Runs one command line and returns its exit code. It is re-entered once per line by
         /// RunCmdLines with allowCmdLines false, so a command file cannot start another one.
         /// </summary>
-        public static int Run(string rawArgs, CancellationToken ct, bool allowCmdLines = true)
+        public static int Run(string rawArgs, CancellationToken ct, bool allowCmdLines = true, bool openGuiIfEmpty = false)
         {
             var silent = false;
             // Warnings and failures go to the error stream. Output is suppressed once silent:yes
@@ -51,6 +51,10 @@ namespace Cmd4Printer.App
             // the run.
             var jsonOut = cmd.Get("options", "output") == "json" || cmd.Get("options", "output") == "jsonl";
 
+            // An empty command line opens the settings window where the host set one and the
+            // session is interactive, as -ini requires.
+            if (openGuiIfEmpty && cmd.IsEmpty && OpenSettingsWindow != null && Environment.UserInteractive)
+                return OpenSettingsWindow(resolvedOnce);
             // Help is shown for an empty command line, or for -help without -src. With -src
             // present, -help does not stop the run.
             if (cmd.IsEmpty || (cmd.Has("help") && cmd.Sources.Count == 0))

@@ -50,7 +50,7 @@ namespace Cmd4Printer.CommandLine
             // Every operation parameter gets the switch "oper.<name>", which Validate and Example
             // rely on to tell it apart from plain switches.
             return new ParamDef("oper." + op, key, t, def, zh, En.TryGetValue(zh, out en) ? en : zh,
-                                values: values, min: min, max: max);
+                                values: values, minInt: min, maxInt: max);
         }
         public static ParamDef Find(string op, string key)
         {

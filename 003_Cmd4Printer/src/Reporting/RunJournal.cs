@@ -27,7 +27,7 @@ namespace Cmd4Printer.Reporting
             catch { _path = null; }
         }
 
-        public void Write(object entry)
+        public void Write(params object[] entry)
         {
             if (_path == null) return;
             // Each call opens and appends to the file, so entries already written survive a crash
