@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Text;
 
 namespace Cmd4Printer.Tests
@@ -20,15 +21,10 @@ namespace Cmd4Printer.Tests
             public string All => Out + Err;
         }
 
-        public static string RepoRoot
-        {
-            get
-            {
-                var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-                while (d != null && !File.Exists(Path.Combine(d.FullName, "Cmd4Printer.slnx"))) d = d.Parent;
-                return d?.FullName ?? throw new InvalidOperationException("repository root not found");
-            }
-        }
+        /// <summary>The checkout this test file was compiled from.</summary>
+        public static string RepoRoot => Path.GetDirectoryName(Path.GetDirectoryName(SourceFile()));
+
+        private static string SourceFile([CallerFilePath] string path = null) => path;
 
         public static string Exe(string name = "cmd4printer.exe") => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
 

@@ -126,7 +126,7 @@ namespace Cmd4Printer.Documents
                     if (data.Length == 0) throw new DocumentException("CORRUPTED_FILE", "empty file");
                     return new RawDocument(data);
                 case "xps":
-                    return new XpsPrintDocument(data, o);
+                    return OpenXps(data, o);
                 case "html":
                     return Converted(new BrowserConverter(EngineFor("html", ext, o)), path, o, "html");
                 case "cad-proprietary":
@@ -317,6 +317,10 @@ namespace Cmd4Printer.Documents
             c.PartErrors.AddRange(failed);
             return c;
         }
+
+        /// <summary>Kept out of Open so that a runtime without WPF (Mono) fails only XPS files, not every file Open handles.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static IDocument OpenXps(byte[] data, OpenOptions o) => new XpsPrintDocument(data, o);
 
         static void TryDelete(string f) { try { if (File.Exists(f)) File.Delete(f); } catch (Exception) { } }
 

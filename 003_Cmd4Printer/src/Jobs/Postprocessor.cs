@@ -49,7 +49,7 @@ public static class PostProcessor
                     // The expanded name may contain "..", so the full path is checked to stay
                     // inside destDir.
                     var target = Path.GetFullPath(Path.Combine(destDir, name));
-                    if (!target.StartsWith(Path.GetFullPath(destDir).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+                    if (!target.StartsWith(Path.GetFullPath(destDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         throw new InvalidOperationException("target outside destination: " + target);
                     // A target equal to the source would delete or copy onto itself; it is skipped
                     // with PostProc left unset.
@@ -96,10 +96,10 @@ public static class PostProcessor
     {
         // Uses the longest configured root that contains dir, so nested roots stop at the nearest
         // one.
-        var root = roots.Select(r => Path.GetFullPath(r).TrimEnd('\\')).Where(r => dir.StartsWith(r + "\\", StringComparison.OrdinalIgnoreCase)).OrderByDescending(r => r.Length).FirstOrDefault();
+        var root = roots.Select(r => Path.GetFullPath(r).TrimEnd(Path.DirectorySeparatorChar)).Where(r => dir.StartsWith(r + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)).OrderByDescending(r => r.Length).FirstOrDefault();
         if (root == null) return;
-        while (!string.Equals(dir.TrimEnd('\\'), root, StringComparison.OrdinalIgnoreCase)
-               && dir.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase)
+        while (!string.Equals(dir.TrimEnd(Path.DirectorySeparatorChar), root, StringComparison.OrdinalIgnoreCase)
+               && dir.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
                && !Directory.EnumerateFileSystemEntries(dir).Any())
         { Directory.Delete(dir); dir = Path.GetDirectoryName(dir)!; }   // never deletes a non-empty folder or a root itself
     }

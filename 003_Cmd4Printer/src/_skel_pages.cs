@@ -1,3 +1,0 @@
-// TEMPORARY skeleton owned by the pages helper: replace with real files, then delete.
-namespace Cmd4Printer.Pages { public abstract class PageBase { public abstract System.Drawing.SizeF Size {get;} public virtual float NativeDpi => 72; public abstract void Draw(System.IntPtr hdc, System.Drawing.RectangleF r); }
- public class LayoutOptions {} public class DocPage{} public class RasterPage{} public class OverlayPage{} public class ImageOverlay{} public class BarcodeOverlay{} public static class CropPage{} public static class PageLayout{} public static class Units{} public static class ColorParser{} public static class Gdi{} }

@@ -1,0 +1,108 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Cmd4Printer.Tests
+{
+    /// <summary>
+    /// The command-line jobs of issue 3, run through cmd4printer.exe. Dry runs go to the default
+    /// printer, so they need the stand-in printers (stubs/printers.sh).
+    /// </summary>
+    public class CommandLineTests
+    {
+        /// <summary>Writes a one-page PDF with a correct cross-reference table.</summary>
+        internal static string Pdf(string dir)
+        {
+            var objs = new[] { "<</Type/Catalog/Pages 2 0 R>>", "<</Type/Pages/Kids[3 0 R]/Count 1>>", "<</Type/Page/Parent 2 0 R/MediaBox[0 0 595 842]>>" };
+            var sb = new StringBuilder("%PDF-1.4\n");
+            var offsets = new List<int>();
+            for (int i = 0; i < objs.Length; i++) { offsets.Add(sb.Length); sb.Append(i + 1).Append(" 0 obj").Append(objs[i]).Append("endobj\n"); }
+            int xref = sb.Length;
+            sb.Append("xref\n0 4\n0000000000 65535 f \n");
+            foreach (var o in offsets) sb.Append(o.ToString("D10")).Append(" 00000 n \n");
+            sb.Append("trailer<</Size 4/Root 1 0 R>>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
+            var path = Path.Combine(dir, "a.pdf");
+            File.WriteAllText(path, sb.ToString());
+            return path;
+        }
+
+        private static int Sheets(Cli.Result r) => int.Parse(Regex.Match(r.Out, "\"sheets\":\\s*(\\d+)").Groups[1].Value);
+
+        [Fact]
+        public void AnUnknownKeyAndABadEnumValueAreWarnedAboutAndTheRunGoesOn()
+        {
+            var dir = Cli.TempDir();
+            Pdf(dir);
+            var r = Cli.Run("-src a.pdf -props copis:2 duplex:sideways -options dryrun:yes lang:en-us", dir);
+            Assert.Contains("Unknown parameter \"-props copis:2\" ignored. Did you mean \"copies\"?", r.Err);
+            Assert.Contains("Invalid value \"-props duplex:sideways\" ignored; default \"default\" is used.", r.Err);
+            Assert.True(r.Exit == 0, r.All);
+            Assert.Contains("Dry run: files 1", r.Out);
+        }
+
+        [Fact]
+        public void AnIniPathFileSetsCopiesTheCommandLineWinsAndTheUsersIniActsAlike()
+        {
+            var dir = Cli.TempDir();
+            Pdf(dir);
+            File.WriteAllText(Path.Combine(dir, "my.ini"), "[props]\r\ncopies=3\r\n");
+            const string dry = " -src a.pdf -options dryrun:yes output:json";
+            var fromFile = Cli.Run("-inipath my.ini" + dry, dir);
+            Assert.True(fromFile.Exit == 0, fromFile.All);
+            Assert.Equal(3, Sheets(fromFile));
+            Assert.Equal(2, Sheets(Cli.Run("-inipath my.ini -props copies:2" + dry, dir)));
+
+            var home = Cli.TempDir();
+            Directory.CreateDirectory(Path.Combine(home, ".config", "Cmd4Printer"));
+            File.Copy(Path.Combine(dir, "my.ini"), Path.Combine(home, ".config", "Cmd4Printer", "Cmd4Printer.ini"));
+            Assert.Equal(3, Sheets(Cli.Run(dry, dir, home: home)));
+        }
+
+        [Fact]
+        public void AMissingIniPathFileIsAUsageError()
+        {
+            var r = Cli.Run("-inipath missing.ini -src a.pdf -options lang:en-us");
+            Assert.Equal(2, r.Exit);
+            Assert.Contains("Settings file \"missing.ini\" not found.", r.Err);
+        }
+
+        [Fact]
+        public void CmdLinesRunsEveryLineGivesTheWorstCodeAndRefusesNesting()
+        {
+            var dir = Cli.TempDir();
+            File.WriteAllText(Path.Combine(dir, "cmds.txt"),
+                "# versions first\r\n\r\ncmd4printer.exe -version\r\n-inipath missing.ini -src a.pdf -options lang:en-us\r\n");
+            var r = Cli.Run("-cmdlines cmds.txt", dir);
+            Assert.Matches(@"^\d+\.\d+\.\d+\s*$", r.Out);
+            Assert.Contains("\"missing.ini\"", r.Err);
+            Assert.Equal(2, r.Exit);
+
+            File.WriteAllText(Path.Combine(dir, "nested.txt"), "-cmdlines cmds.txt\n");
+            var nested = Cli.Run("-cmdlines nested.txt", dir);
+            Assert.Equal(2, nested.Exit);
+            Assert.Contains("-cmdlines", nested.Err);
+            Assert.DoesNotMatch(@"\d+\.\d+\.\d+", nested.Out);
+        }
+
+        [Fact]
+        public void IniCannotOpenTheWindowWithoutADesktopSession()
+        {
+            var r = Cli.Run("-ini -options lang:en-us");
+            Assert.Equal(3, r.Exit);
+            Assert.Contains("settings window cannot be opened", r.Err);
+        }
+
+        [Fact]
+        public void LangSwitchesTheLanguageOfMessagesAndHelp()
+        {
+            var zh = Cli.Run("-help -optins -options lang:zh-cn");
+            Assert.Contains("用法：", zh.Out);
+            Assert.Contains("未知开关 \"-optins\"", zh.Err);
+            var en = Cli.Run("-help -optins -options lang:en-us");
+            Assert.Contains("Usage:", en.Out);
+            Assert.Contains("Unknown switch \"-optins\"", en.Err);
+        }
+    }
+}
