@@ -28,14 +28,6 @@ namespace Cmd4Printer.Tests
         }
 
         [Fact]
-        public void AMistypedSwitchIsWarnedAboutWithASuggestion()
-        {
-            var r = Cli.Run("-optins dryrun:yes -options lang:en-us");
-            Assert.Contains("Unknown switch", r.Err);
-            Assert.Contains("-options", r.Err);
-        }
-
-        [Fact]
         public void AnInvalidKeyIsRefusedAndTheRunStaysATrial()
         {
             var home = Cli.TempDir();

@@ -100,9 +100,9 @@ namespace Cmd4Printer.Tests
             var zh = Cli.Run("-help -optins -options lang:zh-cn");
             Assert.Contains("用法：", zh.Out);
             Assert.Contains("未知开关 \"-optins\"", zh.Err);
-            var en = Cli.Run("-help -optins -options lang:en-us");
+            var en = Cli.Run("-help -optins dryrun:yes -options lang:en-us");
             Assert.Contains("Usage:", en.Out);
-            Assert.Contains("Unknown switch \"-optins\"", en.Err);
+            Assert.Contains("Unknown switch \"-optins\" ignored. Did you mean \"-options\"?", en.Err);
         }
     }
 }
