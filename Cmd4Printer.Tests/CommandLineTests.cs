@@ -1,6 +1,4 @@
-using System.Collections.Generic;
 using System.IO;
-using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -12,19 +10,11 @@ namespace Cmd4Printer.Tests
     /// </summary>
     public class CommandLineTests
     {
-        /// <summary>Writes a one-page PDF with a correct cross-reference table.</summary>
+        /// <summary>Writes a one-page PDF, a.pdf.</summary>
         internal static string Pdf(string dir)
         {
-            var objs = new[] { "<</Type/Catalog/Pages 2 0 R>>", "<</Type/Pages/Kids[3 0 R]/Count 1>>", "<</Type/Page/Parent 2 0 R/MediaBox[0 0 595 842]>>" };
-            var sb = new StringBuilder("%PDF-1.4\n");
-            var offsets = new List<int>();
-            for (int i = 0; i < objs.Length; i++) { offsets.Add(sb.Length); sb.Append(i + 1).Append(" 0 obj").Append(objs[i]).Append("endobj\n"); }
-            int xref = sb.Length;
-            sb.Append("xref\n0 4\n0000000000 65535 f \n");
-            foreach (var o in offsets) sb.Append(o.ToString("D10")).Append(" 00000 n \n");
-            sb.Append("trailer<</Size 4/Root 1 0 R>>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
             var path = Path.Combine(dir, "a.pdf");
-            File.WriteAllText(path, sb.ToString());
+            File.WriteAllBytes(path, PagesTests.Pdf(""));
             return path;
         }
 

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -50,17 +49,8 @@ namespace Cmd4Printer.Tests
         /// <summary>A PDF of empty A4 pages.</summary>
         static void Pdf(string path, int pages)
         {
-            var objs = new[] { "<</Type/Catalog/Pages 2 0 R>>",
-                "<</Type/Pages/Count " + pages + "/Kids[" + string.Join(" ", Enumerable.Range(3, pages).Select(n => n + " 0 R")) + "]>>" }
-                .Concat(Enumerable.Range(0, pages).Select(_ => "<</Type/Page/Parent 2 0 R/MediaBox[0 0 595 842]>>")).ToList();
-            var sb = new StringBuilder("%PDF-1.4\n");
-            var offsets = objs.Select((o, i) => { int at = sb.Length; sb.Append(i + 1).Append(" 0 obj\n").Append(o).Append("\nendobj\n"); return at; }).ToList();
-            int xref = sb.Length;
-            sb.Append("xref\n0 ").Append(objs.Count + 1).Append("\n0000000000 65535 f \n");
-            foreach (var at in offsets) sb.Append(at.ToString("D10")).Append(" 00000 n \n");
-            sb.Append("trailer\n<</Size ").Append(objs.Count + 1).Append("/Root 1 0 R>>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, sb.ToString(), Encoding.ASCII);
+            File.WriteAllBytes(path, PagesTests.Pdf(Enumerable.Repeat("", pages).ToArray()));
         }
 
         [Fact]
