@@ -36,6 +36,7 @@ namespace Cmd4Printer.Tests
             Text("m.md", "# Title\n\n| a | b |\n|---|---|\n| 1 | 2 |\n");
             Put("pic.png", Png(200, 200));
             Text("page.html", "<html><body><img src=\"pic.png\" alt=\"\"></body></html>");
+            Text("pic.md", "![pic](pic.png)");
             Text("d.svg", "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"200\" height=\"100\"><rect width=\"200\" height=\"100\"/></svg>");
             Put("book.epub", EpubBook());
             var mail = new BodyBuilder { TextBody = "Hello" };
@@ -50,6 +51,7 @@ namespace Cmd4Printer.Tests
                 .Concat(new byte[12 + 2 + 3 * 8]).ToArray());
             Text("a.dxf", "0\nSECTION\n2\nENTITIES\n0\nLINE\n8\n0\n10\n0\n20\n0\n11\n100\n21\n50\n0\nENDSEC\n0\nEOF\n");
             Text("a.plt", "IN;SP1;PU0,0;PD1000,1000;PU;");
+            Text("label.plt", "IN;SP1;PU100,100;PD2000,100;PU200,300;LBHello\x03;");
             Text("a.docx", "not really a document");
             Text("a.dwg", "AC1015");
             return d;
@@ -158,6 +160,26 @@ namespace Cmd4Printer.Tests
             var r = Cli.Run(string.Concat(files.Select(f => "-src \"" + f + "\" ")) + "-prn C4P_Office -props skip_empty:yes -options dryrun:yes output:json lang:en-US " + options, Data.Value);
             var json = JObject.Parse(r.Out);
             return json["items"].Cast<JObject>().ToDictionary(i => Path.GetFileName((string)i["source"]));
+        }
+
+        /// <summary>The document's first page drawn on white paper of w x h pixels; the count of its dark pixels in area.</summary>
+        static int Dark(IDocument doc, int w, int h, Rectangle area)
+        {
+            using (var bmp = new Bitmap(w, h))
+            {
+                using (var g = Graphics.FromImage(bmp))
+                {
+                    g.Clear(Color.White);
+                    IntPtr hdc = g.GetHdc();
+                    doc.Render(0, hdc, new RectangleF(0, 0, w, h));
+                    g.ReleaseHdc(hdc);
+                }
+                int n = 0;
+                for (int y = area.Top; y < area.Bottom; y++)
+                    for (int x = area.Left; x < area.Right; x++)
+                        if (bmp.GetPixel(x, y).GetBrightness() < 0.5f) n++;
+                return n;
+            }
         }
 
         static void Planned(JObject item, int pages, string engine)
@@ -298,6 +320,7 @@ namespace Cmd4Printer.Tests
                     {
                         using (var g = Graphics.FromImage(bmp))
                         {
+                            g.Clear(Color.White);
                             IntPtr hdc = g.GetHdc();
                             pdf.Render(0, hdc, new RectangleF(0, 0, w, h), turns);
                             g.ReleaseHdc(hdc);
@@ -321,6 +344,31 @@ namespace Cmd4Printer.Tests
             int small = Pages(lines(150, 5), 10);
             Assert.True(Pages(lines(150, 5), 20) > small);
             Assert.True(Pages(lines(150, 300), 10) > small);
+            // Wrapped lines fill whole pages and stay inside the right margin (36 pt of the 595 pt page).
+            using (var t = new TextDocument(Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat("word ", 3440))), "DejaVu Sans Mono", 10))
+            {
+                Assert.Equal(4, t.PageCount);
+                Assert.Equal(0, Dark(t, 595, 842, new Rectangle(562, 0, 33, 842)));
+            }
+        }
+
+        [Fact]
+        public void HpglLabelsAreDrawn()
+        {
+            // The 1900 x 200 unit drawing fills an 842 x 595 pixel page: the line lies at y 340,
+            // the label 200 units above it.
+            using (var plt = DocumentFactory.Open(Path.Combine(Data.Value, "label.plt"), (IEnumerable<string>)null))
+                Assert.True(Dark(plt, 842, 595, new Rectangle(0, 0, 842, 320)) > 100);
+        }
+
+        [Fact]
+        public void ImagesInMarkdownResolveBesideTheFile()
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                Environment.SetEnvironmentVariable("ProgramFiles", Path.Combine(Cli.RepoRoot, "stubs", "browser"));
+            // The 200 x 200 black picture, not its alt text.
+            using (var md = DocumentFactory.Open(Path.Combine(Data.Value, "pic.md"), new OpenOptions { TempDir = Cli.TempDir() }))
+                Assert.True(Dark(md, 595, 842, new Rectangle(0, 0, 595, 842)) > 10000);
         }
 
         [Fact]

@@ -175,6 +175,21 @@ namespace Cmd4Printer.Tests
             Assert.Equal(2, f.Pt2Px, 2);
         }
 
+        [Fact]
+        public void BackgroundOverlaysShowAroundAPdfPagesContent()
+        {
+            using (var pdf = new PdfDocument(Pdf(BlueBox), null, "pdfium"))
+            {
+                var ov = new OverlayPage(new DocPage(pdf, 0, null));
+                ov.Overlays.Add(new Fill(true));
+                using (var bmp = ov.RasterizeAtDpi(36, false))
+                {
+                    Assert.Equal(Rgb(Color.Blue), Rgb(bmp.GetPixel(125, 250)));
+                    Assert.Equal(Rgb(Color.Red), Rgb(bmp.GetPixel(25, 25)));
+                }
+            }
+        }
+
         [Theory]
         [InlineData("size:-1 halign:right valign:bottom", 95, 95, 0xFF0000)]    // own size: 10 pt in the corner
         [InlineData("size:-1 halign:right valign:bottom", 85, 95, 0xFFFFFF)]

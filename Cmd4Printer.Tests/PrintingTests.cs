@@ -131,6 +131,16 @@ namespace Cmd4Printer.Tests
         }
 
         [Fact]
+        public void BreakOnErrorSkipsTheRestOfASingleJob()
+        {
+            var dir = Cli.TempDir();
+            Pdf(Path.Combine(dir, "ok.pdf"), 1);
+            Run("-src missing.pdf -src ok.pdf -prn C4P_Labels -props spjob:yes -options break_on_error:yes pres:p.txt unprinted_files_log:u.txt", dir);
+            Assert.Contains("Failed\t" + Path.Combine(dir, "ok.pdf") + "\tBREAK_ON_ERROR", File.ReadAllText(Path.Combine(dir, "p.txt")));
+            Assert.Contains(Path.Combine(dir, "ok.pdf"), File.ReadAllLines(Path.Combine(dir, "u.txt")));
+        }
+
+        [Fact]
         public void DeviceOptionsAreCheckedAgainstThePrinter()
         {
             var dir = Cli.TempDir();

@@ -297,8 +297,8 @@ namespace Cmd4Printer.Documents
             void Flush() { if (current.Count > 1) _shapes.Add(new Shape { Points = current.ToArray(), Color = AciColor(pen == 1 ? 7 : pen) }); current = new List<PointF>(); }
 
             // A command is two letters followed by parameters, ended by a semicolon, the next
-            // command, or the end of the text; ETX (0x03) ends label text.
-            foreach (Match m in Regex.Matches(text, @"([A-Za-z]{2})([^;A-Za-z\x03]*)(?:;|(?=[A-Za-z]{2})|$)"))
+            // command, or the end of the text; label text (LB) runs to ETX (0x03).
+            foreach (Match m in Regex.Matches(text, @"([A-Za-z]{2})((?<=[Ll][Bb])[^\x03]*\x03?|[^;A-Za-z\x03]*)(?:;|(?=[A-Za-z]{2})|$|(?<=\x03))"))
             {
                 string cmd = m.Groups[1].Value.ToUpperInvariant();
                 var nums = m.Groups[2].Value.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries)

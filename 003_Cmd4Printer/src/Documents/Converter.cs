@@ -234,7 +234,8 @@ namespace Cmd4Printer.Documents
                 // beside the source file.
                 baseUrl = new Uri(Path.GetDirectoryName(Path.GetFullPath(src)) + Path.DirectorySeparatorChar).AbsoluteUri;
             }
-            string inject = "<base href=\"" + WebUtility.HtmlEncode(baseUrl) + "\"><style>" + pageRule + "</style>";
+            // A document that already has a base tag (the first one wins) keeps it.
+            string inject = (Regex.IsMatch(content, "<base[\\s>]", RegexOptions.IgnoreCase) ? "" : "<base href=\"" + WebUtility.HtmlEncode(baseUrl) + "\">") + "<style>" + pageRule + "</style>";
             Match head = Regex.Match(content, "<head[^>]*>", RegexOptions.IgnoreCase);
             // The base tag and page style go right after the opening head tag; content with no
             // head is wrapped in a minimal document.

@@ -109,7 +109,8 @@ namespace Cmd4Printer.Documents
                             {
                                 var bits = bmp.LockBits(new Rectangle(0, 0, w, bh), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
                                 IntPtr fb = FPDFBitmap_CreateEx(w, bh, FPDFBitmap_BGRA, bits.Scan0, bits.Stride);
-                                FPDFBitmap_FillRect(fb, 0, 0, w, bh, 0xFFFFFFFF);
+                                // A transparent band: background overlays and the paper show where the page has no content.
+                                FPDFBitmap_FillRect(fb, 0, 0, w, bh, 0x00FFFFFF);
                                 // The band is the page drawn at full size, shifted up by y.
                                 FPDF_RenderPageBitmap(fb, page, 0, -y, w, h, quarterTurns & 3, FPDF_ANNOT | FPDF_PRINTING);
                                 FPDFBitmap_Destroy(fb);

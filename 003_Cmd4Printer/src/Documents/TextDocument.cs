@@ -13,7 +13,7 @@ namespace Cmd4Printer.Documents
         readonly Font _font;
         readonly float _lineH;
         readonly List<List<string>> _pages = new List<List<string>>();
-        readonly StringFormat _fmt = new StringFormat(StringFormat.GenericTypographic) { FormatFlags = StringFormatFlags.MeasureTrailingSpaces };
+        readonly StringFormat _fmt = new StringFormat(StringFormat.GenericTypographic) { FormatFlags = StringFormatFlags.MeasureTrailingSpaces | StringFormatFlags.LineLimit };
 
         public string Engine => "text";
         public int PageCount => _pages.Count;

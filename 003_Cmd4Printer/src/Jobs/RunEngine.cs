@@ -787,7 +787,15 @@ namespace Cmd4Printer.Jobs
                     _rep.ItemStart(item, total, _dry);
                     var p = Open(item);
                     // A file that fails to open is reported now and is not counted as prepared.
-                    if (p == null) { _rep.ItemDone(item, _dry); if (_breakOnError) break; continue; }
+                    if (p == null)
+                    {
+                        _rep.ItemDone(item, _dry);
+                        if (!_breakOnError) continue;
+                        // As in per-file mode, the files after the failing one are skipped.
+                        foreach (var rest in _r.Items.SkipWhile(i => i != item).Skip(1))
+                            if (rest.State != ItemState.Failed && rest.State != ItemState.Skipped) { rest.Fail("BREAK_ON_ERROR"); rest.State = ItemState.Skipped; }
+                        break;
+                    }
                     if (p.Doc.IsRaw)
                     {
                         p.Dispose();
