@@ -258,7 +258,8 @@ namespace Cmd4Printer.Cli
                         g.FillRectangle(bar, 0, 6, 4, Height - 12);
                     }
                 }
-                TextRenderer.DrawText(g, Text, _selected ? new Font(Nav, FontStyle.Bold) : Nav, new Rectangle(Padding.Left, 0, Width - Padding.Left, Height), _selected ? Accent : Ui.Text, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
+                using (Font bold = _selected ? new Font(Nav, FontStyle.Bold) : null)
+                    TextRenderer.DrawText(g, Text, bold ?? Nav, new Rectangle(Padding.Left, 0, Width - Padding.Left, Height), _selected ? Accent : Ui.Text, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
                 if (Focused && ShowFocusCues)
                 {
                     ControlPaint.DrawFocusRectangle(g, new Rectangle(4, 4, Width - 8, Height - 8));
