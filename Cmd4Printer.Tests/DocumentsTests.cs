@@ -52,6 +52,9 @@ namespace Cmd4Printer.Tests
             Text("a.dxf", "0\nSECTION\n2\nENTITIES\n0\nLINE\n8\n0\n10\n0\n20\n0\n11\n100\n21\n50\n0\nENDSEC\n0\nEOF\n");
             Text("a.plt", "IN;SP1;PU0,0;PD1000,1000;PU;");
             Text("label.plt", "IN;SP1;PU100,100;PD2000,100;PU200,300;LBHello\x03;");
+            // Block B's line starts at its base point (100,100); inserted at (50,50) inside a 200 x 200 frame.
+            Text("block.dxf", "0\nSECTION\n2\nBLOCKS\n0\nBLOCK\n2\nB\n10\n100\n20\n100\n0\nLINE\n10\n100\n20\n100\n11\n150\n21\n100\n0\nENDBLK\n0\nENDSEC\n"
+                + "0\nSECTION\n2\nENTITIES\n0\nLWPOLYLINE\n70\n1\n10\n0\n20\n0\n10\n200\n20\n0\n10\n200\n20\n200\n10\n0\n20\n200\n0\nINSERT\n2\nB\n10\n50\n20\n50\n0\nENDSEC\n0\nEOF\n");
             Text("a.docx", "not really a document");
             Text("a.dwg", "AC1015");
             return d;
@@ -353,12 +356,15 @@ namespace Cmd4Printer.Tests
         }
 
         [Fact]
-        public void HpglLabelsAreDrawn()
+        public void CadLabelsAndBlocksAreDrawnInPlace()
         {
             // The 1900 x 200 unit drawing fills an 842 x 595 pixel page: the line lies at y 340,
             // the label 200 units above it.
             using (var plt = DocumentFactory.Open(Path.Combine(Data.Value, "label.plt"), (IEnumerable<string>)null))
                 Assert.True(Dark(plt, 842, 595, new Rectangle(0, 0, 842, 320)) > 100);
+            // The inserted line runs from (50,50) to (100,50): pixels 281 to 421 at y 438.
+            using (var dxf = DocumentFactory.Open(Path.Combine(Data.Value, "block.dxf"), (IEnumerable<string>)null))
+                Assert.True(Dark(dxf, 842, 595, new Rectangle(250, 420, 200, 35)) > 100);
         }
 
         [Fact]

@@ -357,7 +357,7 @@ namespace Cmd4Printer.CommandLine
             {
                 if (def.Type == ParamType.Enum || def.Type == ParamType.Bool)
                 {
-                    cmd.Warnings.Add(Messages.Format("warn.invalid_ignored", "-" + sw + " " + text,
+                    cmd.Warnings.Add(Messages.Format("warn.invalid_ignored", "-" + sw + " " + (shownText ?? text),
                         def.Default, string.Join(" | ", def.Values)));
                 }
                 else

@@ -87,6 +87,7 @@ namespace Cmd4Printer.Documents
                     codes.Add((code, lines[i + 1].Trim()));
             }
             var blocks = new Dictionary<string, List<Shape>>(StringComparer.OrdinalIgnoreCase);
+            var bases = new Dictionary<string, PointF>(StringComparer.OrdinalIgnoreCase);
             int idx = 0;
             string section = null, curBlock = null;
             var target = _shapes;
@@ -100,14 +101,14 @@ namespace Cmd4Printer.Documents
                 if (section == "BLOCKS" && code == 0 && val == "BLOCK")
                 {
                     // read name
-                    int j = idx + 1; curBlock = null;
-                    // Only the block header is scanned here; its entities are then read by the
-                    // normal entity path into the block's own list.
-                    while (j < codes.Count && codes[j].code != 0) { if (codes[j].code == 2) curBlock = codes[j].val; j++; }
+                    int j = idx + 1; curBlock = null; float bx = 0, by = 0;
+                    // Only the block header (name and base point) is scanned here; its entities
+                    // are then read by the normal entity path into the block's own list.
+                    while (j < codes.Count && codes[j].code != 0) { if (codes[j].code == 2) curBlock = codes[j].val; if (codes[j].code == 10) bx = ParseNumber(codes[j].val); if (codes[j].code == 20) by = ParseNumber(codes[j].val); j++; }
                     var list = new List<Shape>();
                     // An unnamed block still collects entities into a list that no INSERT can
                     // reach.
-                    if (curBlock != null) blocks[curBlock] = list;
+                    if (curBlock != null) { blocks[curBlock] = list; bases[curBlock] = new PointF(bx, by); }
                     target = list; idx = j; continue;
                 }
                 // Blocks must be defined before use: an INSERT is expanded from the blocks read so
@@ -235,9 +236,10 @@ namespace Cmd4Printer.Documents
                                 float rot = F(50) * (float)Math.PI / 180f;
                                 PointF Ui(PointF p)
                                 {
-                                    // Scale is applied before rotation and translation, matching
-                                    // the DXF insert order.
-                                    float x = p.X * sx, y = p.Y * sy;
+                                    // The block's base point lands on the insertion point; scale
+                                    // is applied before rotation and translation, matching the DXF
+                                    // insert order.
+                                    float x = (p.X - bases[blk].X) * sx, y = (p.Y - bases[blk].Y) * sy;
                                     return new PointF(ix + x * (float)Math.Cos(rot) - y * (float)Math.Sin(rot),
                                                       iy + x * (float)Math.Sin(rot) + y * (float)Math.Cos(rot));
                                 }

@@ -36,9 +36,10 @@ public sealed class CompositeDocument : IDocument
         }
 
         // A composite with no pages is rejected, so callers can rely on PageCount being at least
-        // 1.
+        // 1; the parts and paths it took over are released first.
         if (_map.Count == 0)
         {
+            Dispose();
             throw new DocumentException("PAGE_RANGE_EMPTY", "no printable parts", null);
         }
     }

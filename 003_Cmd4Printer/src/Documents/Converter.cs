@@ -236,7 +236,7 @@ namespace Cmd4Printer.Documents
             }
             // A document that already has a base tag (the first one wins) keeps it.
             string inject = (Regex.IsMatch(content, "<base[\\s>]", RegexOptions.IgnoreCase) ? "" : "<base href=\"" + WebUtility.HtmlEncode(baseUrl) + "\">") + "<style>" + pageRule + "</style>";
-            Match head = Regex.Match(content, "<head[^>]*>", RegexOptions.IgnoreCase);
+            Match head = Regex.Match(content, "<head(\\s[^>]*)?>", RegexOptions.IgnoreCase);
             // The base tag and page style go right after the opening head tag; content with no
             // head is wrapped in a minimal document.
             content = head.Success ? content.Insert(head.Index + head.Length, inject)

@@ -243,12 +243,13 @@ namespace Cmd4Printer.Documents
             var dirs = new List<string> { Path.GetDirectoryName(m.HtmlFile) };
             var docs = new List<IDocument>();
             var failed = new List<string>();
+            IDocument body = null;
+            var jobs = new List<IDocument>();
             try
             {
                 // With "only" the body is skipped and just attachments are printed.
-                IDocument body = o.Attachments == "only" ? null
+                body = o.Attachments == "only" ? null
                     : Converted(new BrowserConverter(EngineFor("html", ".html", o)), m.HtmlFile, o, "email");
-                var jobs = new List<IDocument>();
                 if (o.Attachments != "ignore")
                     foreach (var a in m.Attachments)
                     {
@@ -269,7 +270,7 @@ namespace Cmd4Printer.Documents
                 c.PartErrors.AddRange(failed);
                 return c;
             }
-            catch (Exception) { foreach (var d in docs) d.Dispose(); foreach (var d in dirs) try { Directory.Delete(d, true); } catch (Exception) { } throw; }
+            catch (Exception) { foreach (var d in jobs) d.Dispose(); body?.Dispose(); foreach (var d in dirs) try { Directory.Delete(d, true); } catch (Exception) { } throw; }
         }
 
         /// <summary>Files embedded in a PDF, placed before or after it, alone or ignored as the attachment option says.
@@ -286,7 +287,7 @@ namespace Cmd4Printer.Documents
             if (atts.Count == 0)
             {
                 if (o.Attachments == "only")
-                    throw new DocumentException("PAGE_RANGE_EMPTY", "no attachments");
+                { pdf.Dispose(); throw new DocumentException("PAGE_RANGE_EMPTY", "no attachments"); }
                 return pdf;
             }
 
@@ -306,13 +307,14 @@ namespace Cmd4Printer.Documents
                 { failed.Add(safe + ": " + Messages.Fail("UNSUPPORTED_FORMAT")); continue; }
                 try { jobs.Add(Open(p, o.Child())); }
                 catch (DocumentException fe) { failed.Add(safe + ": " + Messages.Fail(fe.Code)); }
+                catch (Exception) { foreach (var d in jobs) d.Dispose(); pdf.Dispose(); try { Directory.Delete(dir, true); } catch (Exception) { } throw; }
             }
             var docs = new List<IDocument>();
             if (o.Attachments == "before") { docs.AddRange(jobs); docs.Add(pdf); }
             else if (o.Attachments == "only") { docs.AddRange(jobs); pdf.Dispose(); }
             else { docs.Add(pdf); docs.AddRange(jobs); }
             if (docs.Count == 0)
-                throw new DocumentException("PAGE_RANGE_EMPTY", "no printable attachments");
+            { try { Directory.Delete(dir, true); } catch (Exception) { } throw new DocumentException("PAGE_RANGE_EMPTY", "no printable attachments"); }
             var c = new CompositeDocument("pdfium+attachments", docs, new List<string> { dir });
             c.PartErrors.AddRange(failed);
             return c;
@@ -463,25 +465,30 @@ namespace Cmd4Printer.Documents
             // that stays in place until Dispose.
             _tempCopy = o.NewTempFile(".xps");
             File.WriteAllBytes(_tempCopy, data);
-            _sta.Invoke(() =>
+            try
             {
-                _xps = new XpsDocument(_tempCopy, FileAccess.Read);
-                var seq = _xps.GetFixedDocumentSequence() ?? throw new DocumentException("CORRUPTED_FILE", "no fixed document sequence");
-                _pag = seq.DocumentPaginator;
-                // Page sizes are read up front so that PageCount and GetPageSize never have to
-                // reach the STA thread.
-                _pag.ComputePageCount();
-                int n = _pag.PageCount;
-                for (int i = 0; i < n; i++)
+                _sta.Invoke(() =>
                 {
-                    var s = _pag.GetPage(i).Size; // WPF DIP (1/96 in)
-                    // converted to points (1/72 in)
-                    _sizes.Add(new SizeF((float)(s.Width * 0.75), (float)(s.Height * 0.75)));
-                }
-                return 0;
-            });
-            if (_sizes.Count == 0)
-                throw new DocumentException("CORRUPTED_FILE", "XPS has no pages");
+                    _xps = new XpsDocument(_tempCopy, FileAccess.Read);
+                    var seq = _xps.GetFixedDocumentSequence() ?? throw new DocumentException("CORRUPTED_FILE", "no fixed document sequence");
+                    _pag = seq.DocumentPaginator;
+                    // Page sizes are read up front so that PageCount and GetPageSize never have to
+                    // reach the STA thread.
+                    _pag.ComputePageCount();
+                    int n = _pag.PageCount;
+                    for (int i = 0; i < n; i++)
+                    {
+                        var s = _pag.GetPage(i).Size; // WPF DIP (1/96 in)
+                        // converted to points (1/72 in)
+                        _sizes.Add(new SizeF((float)(s.Width * 0.75), (float)(s.Height * 0.75)));
+                    }
+                    return 0;
+                });
+                if (_sizes.Count == 0)
+                    throw new DocumentException("CORRUPTED_FILE", "XPS has no pages");
+            }
+            // A package that fails to open releases the worker thread and the temp copy at once.
+            catch (Exception) { Dispose(); throw; }
         }
 
         public SizeF GetPageSize(int index) { return _sizes[index]; }

@@ -85,7 +85,7 @@ public static class WicImage
         }
 
         int bytes = bits / 8;
-        if (bytes < 1)
+        if (bits != 8 && bits != 24 && bits != 32)
         {
             throw new DocumentException("UNSUPPORTED_FORMAT", "TGA depth " + bits, null);
         }

@@ -415,9 +415,10 @@ namespace Cmd4Printer.Jobs
             if (DocumentFactory.KindOf(item.Source, _s.Aliases) == null) { item.Fail("UNSUPPORTED_FORMAT"); return null; }
             if (!RunScript(item)) return null;
             var sw = Stopwatch.StartNew();
+            IDocument doc = null;
             try
             {
-                IDocument doc = DocumentFactory.Open(item.Source, _open);
+                doc = DocumentFactory.Open(item.Source, _open);
                 item.Engine = doc.Engine;
                 var c = doc as CompositeDocument;
                 if (c != null) foreach (var w in c.PartErrors) Warn(Path.GetFileName(item.Source) + ": " + w);
@@ -440,6 +441,8 @@ namespace Cmd4Printer.Jobs
             catch (OperationCanceledException) { item.Fail("CANCELLED"); item.State = ItemState.Cancelled; }
             catch (DllNotFoundException e) { item.Fail("ENGINE_FAILED", e.Message); }
             catch (Exception e) { item.Fail("ENGINE_FAILED", e.Message); }
+            // A document that opened but then failed a check is released here.
+            if (doc != null) doc.Dispose();
             return null;
         }
 
