@@ -231,6 +231,7 @@ namespace Cmd4Printer.Documents
                             if (blk != null && blocks.TryGetValue(blk, out var defs))
                             {
                                 float ix = F(10), iy = F(20), sx = Get(41) != null ? F(41) : 1f, sy = Get(42) != null ? F(42) : 1f;
+                                PointF bp = bases[blk];
                                 // DXF rotation is in degrees; the block's own points are rotated
                                 // in radians, text angles stay in degrees.
                                 float rot = F(50) * (float)Math.PI / 180f;
@@ -239,7 +240,7 @@ namespace Cmd4Printer.Documents
                                     // The block's base point lands on the insertion point; scale
                                     // is applied before rotation and translation, matching the DXF
                                     // insert order.
-                                    float x = (p.X - bases[blk].X) * sx, y = (p.Y - bases[blk].Y) * sy;
+                                    float x = (p.X - bp.X) * sx, y = (p.Y - bp.Y) * sy;
                                     return new PointF(ix + x * (float)Math.Cos(rot) - y * (float)Math.Sin(rot),
                                                       iy + x * (float)Math.Sin(rot) + y * (float)Math.Cos(rot));
                                 }
