@@ -307,14 +307,14 @@ namespace Cmd4Printer.Documents
                 { failed.Add(safe + ": " + Messages.Fail("UNSUPPORTED_FORMAT")); continue; }
                 try { jobs.Add(Open(p, o.Child())); }
                 catch (DocumentException fe) { failed.Add(safe + ": " + Messages.Fail(fe.Code)); }
-                catch (Exception) { foreach (var d in jobs) d.Dispose(); pdf.Dispose(); try { Directory.Delete(dir, true); } catch (Exception) { } throw; }
+                catch (Exception) { foreach (var d in jobs) d.Dispose(); pdf.Dispose(); BrowserConverter.TryDeleteDir(dir); throw; }
             }
             var docs = new List<IDocument>();
             if (o.Attachments == "before") { docs.AddRange(jobs); docs.Add(pdf); }
             else if (o.Attachments == "only") { docs.AddRange(jobs); pdf.Dispose(); }
             else { docs.Add(pdf); docs.AddRange(jobs); }
             if (docs.Count == 0)
-            { try { Directory.Delete(dir, true); } catch (Exception) { } throw new DocumentException("PAGE_RANGE_EMPTY", "no printable attachments"); }
+            { BrowserConverter.TryDeleteDir(dir); throw new DocumentException("PAGE_RANGE_EMPTY", "no printable attachments"); }
             var c = new CompositeDocument("pdfium+attachments", docs, new List<string> { dir });
             c.PartErrors.AddRange(failed);
             return c;
