@@ -27,7 +27,7 @@ namespace Cmd4Printer.Cli
             {
                 // Any exception escaping Run is printed in full and turned into exit code 1.
                 Console.Error.WriteLine("Internal error: " + ex);
-                return 1;
+                return Jobs.ExitCodes.Internal;
             }
         }
     }

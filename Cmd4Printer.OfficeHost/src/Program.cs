@@ -59,11 +59,11 @@ namespace Cmd4Printer.OfficeHost
             // appears afterwards is reported as ours. When COM attaches to an already running
             // instance, no id is printed and createdApp stays false.
             var preexisting = new HashSet<int>(Process.GetProcessesByName(procName).Select(p => p.Id));
-            dynamic app_ = null;
+            dynamic officeApp = null;
             var createdApp = false;
             try
             {
-                app_ = Activator.CreateInstance(type);
+                officeApp = Activator.CreateInstance(type);
                 foreach (var p in Process.GetProcessesByName(procName))
                 {
                     if (!preexisting.Contains(p.Id))
@@ -79,7 +79,7 @@ namespace Cmd4Printer.OfficeHost
                 var version = "";
                 try
                 {
-                    version = Convert.ToString(app_.Version);
+                    version = Convert.ToString(officeApp.Version);
                 }
                 catch (Exception)
                 {
@@ -94,22 +94,22 @@ namespace Cmd4Printer.OfficeHost
                 switch (app)
                 {
                     case "word":
-                        Word(app_, src, dst, pw, markup);
+                        Word(officeApp, src, dst, pw, markup);
                         break;
                     case "excel":
-                        Excel(app_, src, dst, pw, csv: false);
+                        Excel(officeApp, src, dst, pw, csv: false);
                         break;
                     case "xls2csv":
-                        Excel(app_, src, dst, pw, csv: true);
+                        Excel(officeApp, src, dst, pw, csv: true);
                         break;
                     case "powerpoint":
-                        PowerPoint(app_, src, dst, pw);
+                        PowerPoint(officeApp, src, dst, pw);
                         break;
                     case "visio":
-                        Visio(app_, src, dst);
+                        Visio(officeApp, src, dst);
                         break;
                     case "publisher":
-                        Publisher(app_, src, dst);
+                        Publisher(officeApp, src, dst);
                         break;
                 }
                 if (!File.Exists(dst))
@@ -120,10 +120,10 @@ namespace Cmd4Printer.OfficeHost
                 Console.WriteLine("version:" + version);
                 return 0;
             }
-            catch (Exception) when (app != "xls2csv" && Written(dst))
+            catch (Exception) when (app != "xls2csv" && IsCompletePdf(dst))
             {
                 // The version local is out of scope here, so it is read again.
-                Console.WriteLine("version:" + SafeVersion(app_));
+                Console.WriteLine("version:" + SafeVersion(officeApp));
                 return 0;
             }
             catch (Exception ex)
@@ -138,7 +138,7 @@ namespace Cmd4Printer.OfficeHost
             }
             finally
             {
-                if (app_ != null)
+                if (officeApp != null)
                 {
                     try
                     {
@@ -148,17 +148,17 @@ namespace Cmd4Printer.OfficeHost
                                 // PowerPoint is closed only if this run started it and no
                                 // presentations remain open, so a user's own session is left
                                 // running.
-                                if (createdApp && app_.Presentations.Count == 0)
+                                if (createdApp && officeApp.Presentations.Count == 0)
                                 {
-                                    app_.Quit();
+                                    officeApp.Quit();
                                 }
                                 break;
                             case "word":
                                 // 0 means quit without saving changes.
-                                app_.Quit(0);
+                                officeApp.Quit(0);
                                 break;
                             default:
-                                app_.Quit();
+                                officeApp.Quit();
                                 break;
                         }
                     }
@@ -167,7 +167,7 @@ namespace Cmd4Printer.OfficeHost
                     }
                     try
                     {
-                        Marshal.FinalReleaseComObject(app_);
+                        Marshal.FinalReleaseComObject(officeApp);
                     }
                     catch (Exception)
                     {
@@ -206,7 +206,7 @@ namespace Cmd4Printer.OfficeHost
                     // fallback.
                     doc.ExportAsFixedFormat(OutputFileName: dst, ExportFormat: 17, OpenAfterExport: false, OptimizeFor: 0, Range: 0, Item: markup ? 7 : 0, IncludeDocProps: false, KeepIRM: true, CreateBookmarks: 0, DocStructureTags: false, BitmapMissingFonts: true, UseISO19005_1: false); // wdExportFormatPDF
                 }
-                catch (Exception ex) when (Written(dst))
+                catch (Exception) when (IsCompletePdf(dst))
                 {
                 }
                 catch (Exception)
@@ -250,7 +250,7 @@ namespace Cmd4Printer.OfficeHost
         /// Polls up to 20 times at 250 ms, about 5 s in all. It returns true only for a non-empty
         /// file whose last 1024 bytes contain %%EOF.
         /// </summary>
-        private static bool Written(string path)
+        private static bool IsCompletePdf(string path)
         {
             for (var attempt = 0; attempt < 20; attempt++)
             {

@@ -18,7 +18,7 @@ namespace Cmd4Printer
         /// con., fail., engine., job., lic.) so callers can build them, as Fail does with "fail."
         /// plus a code.
         /// </summary>
-        private static readonly Dictionary<string, string[]> T = new Dictionary<string, string[]>
+        private static readonly Dictionary<string, string[]> Texts = new Dictionary<string, string[]>
         {
             ["warn.prefix"] = new[] { "警告：", "Warning: " },
             ["warn.unknown_switch"] = new[] { "未知开关 \"{0}\" 已忽略。{1}", "Unknown switch \"{0}\" ignored. {1}" },
@@ -162,7 +162,7 @@ namespace Cmd4Printer
         public static string Get(string key)
         {
             string[] v;
-            return T.TryGetValue(key, out v) ? (English ? v[1] : v[0]) : key;
+            return Texts.TryGetValue(key, out v) ? (English ? v[1] : v[0]) : key;
         }
 
         public static string Format(string key, params object[] args)
@@ -179,10 +179,10 @@ namespace Cmd4Printer
         /// </summary>
         public static string Fail(string code)
         {
-            return T.ContainsKey("fail." + code) ? Get("fail." + code) : code;
+            return Texts.ContainsKey("fail." + code) ? Get("fail." + code) : code;
         }
 
-        /// <summary>Language-aware pick for switch LocName/LocDescText columns.</summary>
+        /// <summary>Language-aware pick between a Chinese and an English text.</summary>
         public static string L(string zh, string en)
         {
             // Reads the current language on every call, so callers get the right string after a

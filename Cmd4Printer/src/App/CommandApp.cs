@@ -31,7 +31,7 @@ namespace Cmd4Printer.App
             var silent = false;
             // Warnings and failures go to the error stream. Output is suppressed once silent:yes
             // has been parsed. Any output before that point still appears.
-            void Error(string w) { if (!silent) Out.Error(Messages.Get("warn.prefix") + w, ConsoleColor.Yellow); }
+            void Warn(string w) { if (!silent) Out.Error(Messages.Get("warn.prefix") + w, ConsoleColor.Yellow); }
             void Fail(string e) { if (!silent) Out.Error(Messages.Get("err.prefix") + e, ConsoleColor.Red); }
 
             // 先解析一次以确定语言；语言变化时重新解析，使警告译成对应语言
@@ -59,7 +59,7 @@ namespace Cmd4Printer.App
             // present, -help does not stop the run.
             if (cmd.IsEmpty || (cmd.Has("help") && cmd.Sources.Count == 0))
             {
-                foreach (var w in cmd.Warnings) Error(w);
+                foreach (var w in cmd.Warnings) Warn(w);
                 Out.Line(string.IsNullOrEmpty(cmd.HelpTopic) ? HelpText.General() : HelpText.Topic(cmd.HelpTopic));
                 return ExitCodes.Ok;
             }
@@ -81,9 +81,9 @@ namespace Cmd4Printer.App
             var warnings = cmd.Warnings.Concat(settings.Warnings).ToList();
             var errors = cmd.Errors.Concat(settings.Errors).ToList();
 
-            var queried = cmd.Get("options", "showprnlist2");
+            var showPrnList2 = cmd.Get("options", "showprnlist2");
             var isQuery = new[] { "showprnlist", "showtraylist", "showpapersizelist", "getprinterstatus" }
-                .Any(k => cmd.Get("options", k) == "yes") || (queried != null && queried != "no");
+                .Any(k => cmd.Get("options", k) == "yes") || (showPrnList2 != null && showPrnList2 != "no");
 
             // Query, -ini and source printing are mutually exclusive. Any two of them together is
             // a usage error.
@@ -91,7 +91,7 @@ namespace Cmd4Printer.App
             if (modes > 1) errors.Add(Messages.Get("err.modes"));
             if (errors.Count > 0)
             {
-                foreach (var w in warnings) Error(w);
+                foreach (var w in warnings) Warn(w);
                 foreach (var e in errors) Fail(e);
                 // In JSON mode, errors also produce a minimal result object, so callers always get
                 // JSON back.
@@ -101,7 +101,7 @@ namespace Cmd4Printer.App
 
             if (cmd.Has("ini"))
             {
-                foreach (var w in warnings) Error(w);
+                foreach (var w in warnings) Warn(w);
                 // The settings window needs both a host-supplied delegate and an interactive
                 // session. Otherwise the run fails with an environment error.
                 if (OpenSettingsWindow == null || !Environment.UserInteractive)
@@ -113,7 +113,7 @@ namespace Cmd4Printer.App
 
             if (isQuery)
             {
-                foreach (var w in warnings) Error(w);
+                foreach (var w in warnings) Warn(w);
                 return RunQuery(cmd);
             }
 
@@ -121,20 +121,20 @@ namespace Cmd4Printer.App
             // line itself. A value that comes only from settings does not trigger it.
             if (cmd.Sources.Count == 0 && !string.IsNullOrEmpty(settings.PathValue("options", "export_path")) && cmd.Get("options", "export_path") != null)
             {
-                foreach (var w in warnings) Error(w);
+                foreach (var w in warnings) Warn(w);
                 var logPath = settings.PathValue("options", "logpath");
                 // When no log path is set, export goes to the system temp folder.
                 var exported = Exporter.Export(settings.PathValue("options", "export_path"), string.IsNullOrEmpty(logPath) ? Path.GetTempPath() : logPath, settings);
                 Out.Line(Messages.Format("con.exported", exported));
                 return ExitCodes.Ok;
             }
-            if (cmd.Sources.Count == 0) { foreach (var w in warnings) Error(w); Fail(Messages.Get("err.no_source")); return ExitCodes.Usage; }
+            if (cmd.Sources.Count == 0) { foreach (var w in warnings) Warn(w); Fail(Messages.Get("err.no_source")); return ExitCodes.Usage; }
 
             // Silent mode and JSON mode both use QuietReporter. The flag tells it whether JSON
             // output is expected. Only plain text output uses the console reporter.
-            IReporter reporter = silent ? (IReporter)new QuietReporter(false)
+            IReporter reporter = silent ? new QuietReporter(false)
                                         : !jsonOut ? (IReporter)new ConsoleReporter(settings.Bool("options", "summary"))
-                                        : (IReporter)new QuietReporter(true);
+                                        : new QuietReporter(true);
             foreach (var w in warnings) reporter.Warning(w);
 
             var engine = new RunEngine(settings, reporter, ct);
@@ -277,7 +277,6 @@ namespace Cmd4Printer.App
         {
             // Every query needs the spooler, so it is checked first.
             if (!PrinterCatalog.SpoolerRunning()) { Out.Error(Messages.Get("err.prefix") + Messages.Get("err.spooler_stopped"), ConsoleColor.Red); return ExitCodes.Environment; }
-            var english = Messages.English;
             var printers = PrinterCatalog.List();
             var only = cmd.Printer;
             // A printer named with -prn must exist, even for list queries that show every printer.

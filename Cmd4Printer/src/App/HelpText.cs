@@ -27,7 +27,7 @@ namespace Cmd4Printer.App
             var sb = new System.Text.StringBuilder();
             // Each switch name is padded to 11 columns, so the descriptions line up in both
             // languages.
-            void L(string sw, string zh, string r) => sb.AppendLine("  " + sw.PadRight(11) + (en ? r : zh));
+            void L(string sw, string zh, string enText) => sb.AppendLine("  " + sw.PadRight(11) + (en ? enText : zh));
             sb.AppendLine("CMD4PRINTER " + Version + (en ? " — command line batch printing" : " — 命令行批量打印工具"));
             sb.AppendLine();
             sb.AppendLine(en ? "Usage: cmd4printer -<switch> [param:value ...] -<switch> [param:value ...]" : "用法：cmd4printer -<开关> [参数:值 ...] -<开关> [参数:值 ...]");
@@ -107,8 +107,8 @@ namespace Cmd4Printer.App
                 sb.AppendLine((english ? "  INI: " : "  INI：") + "[" + p.Switch + "] " + p.Key + "=");
                 // The example value is the first allowed value that differs from the default.
                 // Without one, the default is used, or "..." when there is no default.
-                var ex = p.Values.FirstOrDefault(v => !string.Equals(v, p.Default, StringComparison.OrdinalIgnoreCase)) ?? (string.IsNullOrEmpty(p.Default) ? "..." : p.Default);
-                var kv = p.Type == ParamType.Flag ? p.Key : p.Key + ":" + ex;
+                var example = p.Values.FirstOrDefault(v => !string.Equals(v, p.Default, StringComparison.OrdinalIgnoreCase)) ?? (string.IsNullOrEmpty(p.Default) ? "..." : p.Default);
+                var kv = p.Type == ParamType.Flag ? p.Key : p.Key + ":" + example;
                 // The key:value pair is quoted when it contains a space, so the example can be
                 // pasted as it stands.
                 sb.AppendLine((english ? "  Example: " : "  示例：") + "cmd4printer -src \"C:\\In\\*.pdf\" -prn \"Office A\" -" + p.Switch + " " + (kv.Contains(" ") ? "\"" + kv + "\"" : kv));

@@ -236,9 +236,9 @@ namespace Cmd4Printer.CommandLine
                 // A known name always starts a new operation, even while another one is open.
                 if (OperCatalog.Ops.ContainsKey(name))
                 {
-                    var one = new OperSpec { Name = name };
-                    cmd.Operations.Add(one);
-                    return one;
+                    var newOp = new OperSpec { Name = name };
+                    cmd.Operations.Add(newOp);
+                    return newOp;
                 }
                 // Inside an operation an unknown word is only a stray value; with no open
                 // operation it is treated as a mistyped operation name, with a hint.

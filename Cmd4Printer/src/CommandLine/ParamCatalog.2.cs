@@ -24,13 +24,13 @@ namespace Cmd4Printer.CommandLine
         public static bool IsSwitch(string name) =>
             Switches.Any(s => string.Equals(s, name, StringComparison.OrdinalIgnoreCase));
 
-        // Switches that take a plain value (no key=value pair).
+        // Switches that take a plain value (no key:value pair).
         public static readonly HashSet<string> ValueSwitches = new(StringComparer.OrdinalIgnoreCase)
         {
             "src", "prn", "cmdlines", "inipath", "help", "register", "?",
         };
 
-        // Switches that take a "key=value" pair.
+        // Switches that take a "key:value" pair.
         public static readonly HashSet<string> PairSwitches = new(StringComparer.OrdinalIgnoreCase)
         {
             "props", "options", "spops", "multipps", "postproc", "fls", "stat", "oper", "engine",
@@ -113,34 +113,34 @@ namespace Cmd4Printer.CommandLine
             // compatibility aliases
             new ParamDef("props", "collate", ParamType.Enum, "documents", "（旧写法）documents=bydocuments、copies=bypages",
                 "Legacy alias of collation", new[] { "documents", "copies" },
-                compat: true),
+                enhanced: true),
             new ParamDef("props", "job_name", ParamType.Text, DefaultJobName,
-                "（旧写法）同 prjob_name", "Legacy alias of prjob_name", compat: true),
+                "（旧写法）同 prjob_name", "Legacy alias of prjob_name", enhanced: true),
             new ParamDef("props", "attachments_same_job", ParamType.Bool, "no",
-                "附件与主文档放在同一作业", "Attachments in the same print job", YesNo, compat: true),
+                "附件与主文档放在同一作业", "Attachments in the same print job", YesNo, enhanced: true),
             new ParamDef("props", "skip_repeated", ParamType.Bool, "no",
-                "跳过重复页（如 1,last 遇单页文档）", "Skip repeated pages", YesNo, compat: true),
+                "跳过重复页（如 1,last 遇单页文档）", "Skip repeated pages", YesNo, enhanced: true),
             new ParamDef("props", "skip_empty", ParamType.Bool, "no",
-                "跳过空白页", "Skip empty pages", YesNo, compat: true),
+                "跳过空白页", "Skip empty pages", YesNo, enhanced: true),
             new ParamDef("props", "max_copies_per_job", ParamType.Int, "0",
                 "每个作业最多份数，超出拆成多个作业（0 不限）",
-                "Maximum copies per print job (0 = unlimited)", minInt: 0, maxInt: 9999, compat: true),
+                "Maximum copies per print job (0 = unlimited)", minInt: 0, maxInt: 9999, enhanced: true),
             new ParamDef("props", "split_every", ParamType.Int, "0",
                 "每 N 页另起一个作业（0 不拆分）",
-                "Start a new print job every N pages", minInt: 0, maxInt: 100000, compat: true),
+                "Start a new print job every N pages", minInt: 0, maxInt: 100000, enhanced: true),
             new ParamDef("props", "spjob_on_error", ParamType.Enum, "skip", "单作业中有文件失败时：skip 跳过该文件继续（与 2Printer 一致）/ abort 整批不提交",
                 "Single job when a file fails: skip it (as 2Printer) or abort the batch",
-                new[] { "skip", "abort" }, compat: true),
+                new[] { "skip", "abort" }, enhanced: true),
             new ParamDef("props", "color_pages", ParamType.Text, "",
                 "按页设置颜色，如 \"1=color;2-last=grayscale\"",
-                "Color mode for page ranges", compat: true),
+                "Color mode for page ranges", enhanced: true),
 
             // ============ -options ============
             new ParamDef("options", "scansf", ParamType.Bool, "no",
                 "扫描子目录", "Print files in subfolders", YesNo),
             new ParamDef("options", "srcpwd", ParamType.Text, "",
                 "受保护文件的密码（可多次指定）", "Source file password(s)",
-                secret: true),
+                repeatable: true),
             new ParamDef("options", "break_on_error", ParamType.Bool, "no",
                 "遇到错误即停止", "Break on error", YesNo),
             new ParamDef("options", "unprinted_files_log", ParamType.Path, "",
@@ -190,31 +190,31 @@ namespace Cmd4Printer.CommandLine
                 "URL 源的密码", "Password for URL sources"),
             new ParamDef("options", "srcpwd_file", ParamType.Path, "",
                 "从文件读取密码（每行一个）", "Read passwords from a file",
-                compat: true),
+                enhanced: true),
             new ParamDef("options", "keep_source_editable", ParamType.Bool, "yes",
                 "打印时不锁定源文件", "Keep source files available for editing", YesNo,
-                compat: true),
+                enhanced: true),
             new ParamDef("options", "dryrun", ParamType.Bool, "no",
                 "预检：只计算计划，不打印、不后处理", "Dry run (plan only)", YesNo,
-                compat: true),
+                enhanced: true),
             new ParamDef("options", "output", ParamType.Enum, "text", "结果格式：text / json / jsonl",
-                "Result format", new[] { "text", "json", "jsonl" }, compat: true),
+                "Result format", new[] { "text", "json", "jsonl" }, enhanced: true),
             new ParamDef("options", "lang", ParamType.Enum, "auto", "语言：auto / zh-CN / en-US",
-                "Language", new[] { "auto", "zh-cn", "en-us" }, compat: true),
+                "Language", new[] { "auto", "zh-cn", "en-us" }, enhanced: true),
             new ParamDef("options", "outputfile", ParamType.Path, "",
                 "把打印输出写入文件（虚拟打印机与测试用，支持宏）",
-                "Write printer output to a file (macros allowed)", compat: true),
+                "Write printer output to a file (macros allowed)", enhanced: true),
             new ParamDef("options", "summary", ParamType.Bool, "yes",
-                "结束时输出汇总行", "Print summary line", YesNo, compat: true),
+                "结束时输出汇总行", "Print summary line", YesNo, enhanced: true),
             new ParamDef("options", "exit_codes", ParamType.Enum, "cmd4printer", "退出码风格：cmd4printer（0–6）/ 2printer（与 2Printer 11 实测值相同）",
                 "Exit code style: cmd4printer (0–6) or 2printer (values observed from 2Printer 11)",
-                new[] { "cmd4printer", "2printer" }, compat: true),
+                new[] { "cmd4printer", "2printer" }, enhanced: true),
             new ParamDef("options", "timeout", ParamType.Int, "0",
                 "单个文件转换+打印的超时秒数（0 不限）",
-                "Per-file timeout in seconds (0 = none)", minInt: 0, maxInt: 86400, compat: true),
+                "Per-file timeout in seconds (0 = none)", minInt: 0, maxInt: 86400, enhanced: true),
             new ParamDef("options", "min_age", ParamType.Int, "0",
                 "目录扫描只处理修改时间早于 N 秒的文件",
-                "Only files older than N seconds (folder scans)", minInt: 0, maxInt: 31536000, compat: true),
+                "Only files older than N seconds (folder scans)", minInt: 0, maxInt: 31536000, enhanced: true),
 
             // ============ -spops ============
             new ParamDef("spops", "cover", ParamType.Bool, "no",
@@ -224,11 +224,11 @@ namespace Cmd4Printer.CommandLine
                 "Cover page template or @custom.html"),
             new ParamDef("spops", "same_job", ParamType.Bool, "no",
                 "封面与文档在同一作业（默认与 2Printer 相同：封面单独一个作业，名为 文件名.cover.扩展名）",
-                "Cover page in the same print job (default: separate job, as 2Printer)", YesNo, compat: true),
+                "Cover page in the same print job (default: separate job, as 2Printer)", YesNo, enhanced: true),
             new ParamDef("spops", "folder_cover", ParamType.Bool, "no",
-                "遇到新的子目录时打印目录封面", "Folder cover page", YesNo, compat: true),
+                "遇到新的子目录时打印目录封面", "Folder cover page", YesNo, enhanced: true),
             new ParamDef("spops", "ending", ParamType.Bool, "no",
-                "批次结束时打印汇总页", "Batch summary page at the end", YesNo, compat: true),
+                "批次结束时打印汇总页", "Batch summary page at the end", YesNo, enhanced: true),
 
             // ============ -multipps ============
             new ParamDef("multipps", "enabled", ParamType.Bool, "no",
@@ -254,7 +254,7 @@ namespace Cmd4Printer.CommandLine
                 "每页画边框", "Draw border around each page", YesNo),
             new ParamDef("multipps", "order", ParamType.Enum, "zh",
                 "排列：zh 先横后竖 / nz 先竖后横", "Page order on the sheet",
-                new[] { "zh", "nz" }, compat: true),
+                new[] { "zh", "nz" }, enhanced: true),
 
             // ============ -postproc ============
             new ParamDef("postproc", "passed", ParamType.Enum, "none",
@@ -277,7 +277,7 @@ namespace Cmd4Printer.CommandLine
                 "删除源目录中空的子目录", "Delete empty subfolders", YesNo),
             new ParamDef("postproc", "conflict", ParamType.Enum, "rename", "目标重名：rename / overwrite / skip",
                 "Name conflict handling", new[] { "rename", "overwrite", "skip" },
-                compat: true),
+                enhanced: true),
 
             // ============ -fls ============
             new ParamDef("fls", "html_width", ParamType.Text, "0",
@@ -289,18 +289,18 @@ namespace Cmd4Printer.CommandLine
                 new[] { "mm", "cm", "inch" }),
             new ParamDef("fls", "word_markup", ParamType.Bool, "yes",
                 "-fls word markup：打印修订与批注（与 Word、2Printer 默认相同）",
-                "Print tracked changes and comments in Word documents", YesNo, compat: true),
+                "Print tracked changes and comments in Word documents", YesNo, enhanced: true),
             new ParamDef("fls", "txt_font", ParamType.Text, "",
-                "-fls txt font：文本字体（默认新宋体）", "Text font", compat: true),
+                "-fls txt font：文本字体（默认新宋体）", "Text font", enhanced: true),
             new ParamDef("fls", "txt_fontsize", ParamType.Int, "10",
                 "-fls txt fontsize：文本字号（磅）", "Text font size (pt)",
-                minInt: 4, maxInt: 72, compat: true),
+                minInt: 4, maxInt: 72, enhanced: true),
 
             // ============ -stat ============
             new ParamDef("stat", "report_folder", ParamType.Path, "",
                 "统计报告目录（每次运行生成一个报告）", "Folder for the statistics report"),
             new ParamDef("stat", "format", ParamType.Enum, "xml", "报告格式：xml / json / csv",
-                "Report format", new[] { "xml", "json", "csv" }, compat: true),
+                "Report format", new[] { "xml", "json", "csv" }, enhanced: true),
 
             // ============ -engine ============
             new ParamDef("engine", "file_format", ParamType.Text, "",

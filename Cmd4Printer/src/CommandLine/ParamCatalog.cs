@@ -36,12 +36,12 @@ namespace Cmd4Printer.CommandLine
 
         public ParamDef(string sw, string key, ParamType type, string def, string helpZh, string helpEn,
                        string[] values = null, int minInt = int.MinValue, int maxInt = int.MaxValue,
-                       bool implemented = true, bool compat = false, bool secret = false)
+                       bool implemented = true, bool enhanced = false, bool repeatable = false)
         {
             Switch = sw; Key = key; Type = type; Default = def; HelpZh = helpZh; HelpEn = helpEn;
             // Values is never null, so callers can call Contains and Join without a null check.
             Values = values ?? new string[0]; Min = minInt; Max = maxInt;
-            Implemented = implemented; Enhanced = compat; Repeatable = secret;
+            Implemented = implemented; Enhanced = enhanced; Repeatable = repeatable;
         }
 
         /// <summary>

@@ -150,23 +150,23 @@ namespace Cmd4Printer.Documents
                         // main loop one at a time.
                         j++; // skip SEQEND
                         // Color 7 is the DXF default, which maps to black.
-                        int poly = int.TryParse(Get(62), out int pc) ? pc : 7;
-                        if (pts.Count > 1) target.Add(new Shape { Points = pts.ToArray(), Closed = (int.TryParse(Get(70), out int flags) && (flags & 1) != 0), Color = AciColor(poly) });
+                        int polyColor = int.TryParse(Get(62), out int pc) ? pc : 7;
+                        if (pts.Count > 1) target.Add(new Shape { Points = pts.ToArray(), Closed = (int.TryParse(Get(70), out int flags) && (flags & 1) != 0), Color = AciColor(polyColor) });
                         idx = j;
                         continue;
                     }
 
                     // Missing or unparsable color code 62 uses 7, black.
-                    int color = int.TryParse(Get(62), out int c2) ? c2 : 7;
-                    Color eC = AciColor(color);
+                    int color = int.TryParse(Get(62), out int parsed) ? parsed : 7;
+                    Color entityColor = AciColor(color);
                     switch (kind)
                     {
                         case "LINE":
-                            target.Add(new Shape { Points = new[] { new PointF(F(10), F(20)), new PointF(F(11), F(21)) }, Color = eC }); break;
+                            target.Add(new Shape { Points = new[] { new PointF(F(10), F(20)), new PointF(F(11), F(21)) }, Color = entityColor }); break;
                         case "CIRCLE":
-                            target.Add(new Shape { Points = Arc(F(10), F(20), F(40), 0, 360), Closed = true, Color = eC }); break;
+                            target.Add(new Shape { Points = Arc(F(10), F(20), F(40), 0, 360), Closed = true, Color = entityColor }); break;
                         case "ARC":
-                            target.Add(new Shape { Points = Arc(F(10), F(20), F(40), F(50), F(51)), Color = eC }); break;
+                            target.Add(new Shape { Points = Arc(F(10), F(20), F(40), F(50), F(51)), Color = entityColor }); break;
                         case "ELLIPSE":
                         {
                             // Code 11/21 is the major axis end relative to the centre, code 40 the
@@ -185,7 +185,7 @@ namespace Cmd4Printer.Documents
                                 pts.Add(new PointF((float)(cx + mx * Math.Cos(t) - my * ratio * Math.Sin(t)),
                                                    (float)(cy + my * Math.Cos(t) + mx * ratio * Math.Sin(t))));
                             }
-                            target.Add(new Shape { Points = pts.ToArray(), Color = eC }); break;
+                            target.Add(new Shape { Points = pts.ToArray(), Color = entityColor }); break;
                         }
                         case "LWPOLYLINE":
                         {
@@ -193,7 +193,7 @@ namespace Cmd4Printer.Documents
                             var ys = props.Where(p => p.c == 20).Select(p => ParseNumber(p.v)).ToList();
                             // Zip drops any unmatched trailing x or y.
                             var pts = xs.Zip(ys, (x, y) => new PointF(x, y)).ToArray();
-                            if (pts.Length > 1) target.Add(new Shape { Points = pts, Closed = (int.TryParse(Get(70), out int flags) && (flags & 1) != 0), Color = eC });
+                            if (pts.Length > 1) target.Add(new Shape { Points = pts, Closed = (int.TryParse(Get(70), out int flags) && (flags & 1) != 0), Color = entityColor });
                             break;
                         }
                         case "SPLINE":
@@ -203,13 +203,13 @@ namespace Cmd4Printer.Documents
                             // Control points are joined with straight segments, not evaluated as a
                             // curve.
                             var pts = xs.Zip(ys, (x, y) => new PointF(x, y)).ToArray();
-                            if (pts.Length > 1) target.Add(new Shape { Points = pts, Color = eC });
+                            if (pts.Length > 1) target.Add(new Shape { Points = pts, Color = entityColor });
                             break;
                         }
                         case "POINT":
                             // A point is drawn as a small circle of radius 0.5 drawing units so it
                             // stays visible.
-                            target.Add(new Shape { Points = Arc(F(10), F(20), 0.5f, 0, 360), Color = eC }); break;
+                            target.Add(new Shape { Points = Arc(F(10), F(20), 0.5f, 0, 360), Color = entityColor }); break;
                         case "TEXT":
                         case "MTEXT":
                         {
@@ -222,7 +222,7 @@ namespace Cmd4Printer.Documents
                             // leaving only visible text.
                             t = Regex.Replace(t, @"\\[A-Za-z][^;]*;|[{}]", "");
                             target.Add(new Shape { Text = t, At = new PointF(F(10), F(20)),
-                                            Height = Math.Max(F(40), 0.1f), Angle = F(50), Color = eC });
+                                            Height = Math.Max(F(40), 0.1f), Angle = F(50), Color = entityColor });
                             break;
                         }
                         case "INSERT":
@@ -235,7 +235,7 @@ namespace Cmd4Printer.Documents
                                 // DXF rotation is in degrees; the block's own points are rotated
                                 // in radians, text angles stay in degrees.
                                 float rot = F(50) * (float)Math.PI / 180f;
-                                PointF Ui(PointF p)
+                                PointF FromBlock(PointF p)
                                 {
                                     // The block's base point lands on the insertion point; scale
                                     // is applied before rotation and translation, matching the DXF
@@ -248,10 +248,10 @@ namespace Cmd4Printer.Documents
                                 {
                                     target.Add(new Shape
                                     {
-                                        Points = s.Points?.Select(Ui).ToArray(),
+                                        Points = s.Points?.Select(FromBlock).ToArray(),
                                         Closed = s.Closed,
                                         Text = s.Text,
-                                        At = Ui(s.At),
+                                        At = FromBlock(s.At),
                                         Height = s.Height * sy,
                                         Angle = s.Angle + F(50),
                                         Color = s.Color,
@@ -305,7 +305,7 @@ namespace Cmd4Printer.Documents
             {
                 string cmd = m.Groups[1].Value.ToUpperInvariant();
                 var nums = m.Groups[2].Value.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries)
-                            .Select(v => float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out float d) ? d : 0f).ToList();
+                            .Select(ParseNumber).ToList();
                 switch (cmd)
                 {
                     case "IN": Flush(); pos = PointF.Empty; down = false; break;
@@ -360,26 +360,26 @@ namespace Cmd4Printer.Documents
                 // The origin sits at the bottom of the centred area because drawing Y grows upward
                 // and device Y grows downward.
                 float oy = area.Y + (area.Height + _ext.Height * k) / 2;
-                PointF Tx(PointF p) => new PointF(ox + (p.X - _ext.X) * k, oy - (p.Y - _ext.Y) * k);
+                PointF ToDevice(PointF p) => new PointF(ox + (p.X - _ext.X) * k, oy - (p.Y - _ext.Y) * k);
 
                 // Device pixels per millimetre: the page width in points is converted to
                 // millimetres, e.g. 841.89 pt becomes 297 mm.
-                float dpiPx = target.Width / ((_page.Width / 72f) * 25.4f);
+                float pxPerMm = target.Width / ((_page.Width / 72f) * 25.4f);
 
                 foreach (var s in _shapes)
                 {
                     if (s.Points != null && s.Points.Length > 1)
                     {
                         // Pens are at least one device pixel wide so thin lines never vanish.
-                        using (var pen = new Pen(s.Color, Math.Max(1f, s.Width * dpiPx)))
+                        using (var pen = new Pen(s.Color, Math.Max(1f, s.Width * pxPerMm)))
                         {
-                            var pts = s.Points.Select(Tx).ToArray();
+                            var pts = s.Points.Select(ToDevice).ToArray();
                             if (s.Closed) g.DrawPolygon(pen, pts); else g.DrawLines(pen, pts);
                         }
                     }
                     if (s.Text != null && s.Text.Length > 0)
                     {
-                        var p = Tx(s.At);
+                        var p = ToDevice(s.At);
                         float fh = Math.Max(1f, s.Height * k);
                         using (var font = new Font("Arial", fh, GraphicsUnit.Pixel))
                         using (var br = new SolidBrush(s.Color))

@@ -1,32 +1,35 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
 
 namespace Cmd4Printer.Documents;
 
 /// <summary>Several documents behind one page list.</summary>
 public sealed class CompositeDocument : IDocument
 {
+    private readonly List<IDocument> _parts;
     /// <summary>
     /// The page map lists every page in part order. For example, parts with 2 and 3 pages give
     /// global pages 0 to 4, and page 2 maps to the second part's page 0.
     /// </summary>
-    private readonly System.Collections.Generic.List<IDocument> _parts;
-    private readonly System.Collections.Generic.List<(IDocument Doc, int Index)> _map = new();
-    private readonly System.Collections.Generic.List<string> _cleanup;
+    private readonly List<(IDocument Doc, int Index)> _map = new();
+    private readonly List<string> _cleanup;
 
-    public System.Collections.Generic.List<string> PartErrors { get; } = new();
+    public List<string> PartErrors { get; } = new();
 
     public string Engine { get; }
-    public System.Collections.Generic.IReadOnlyList<IDocument> Parts => _parts;
+    public IReadOnlyList<IDocument> Parts => _parts;
 
     /// <summary>
     /// Takes ownership of the parts and the cleanup paths. Both are released in Dispose.
     /// </summary>
-    public CompositeDocument(string engine, System.Collections.Generic.List<IDocument> parts,
-        System.Collections.Generic.List<string> cleanup = null)
+    public CompositeDocument(string engine, List<IDocument> parts,
+        List<string> cleanup = null)
     {
         Engine = engine;
         _parts = parts;
-        _cleanup = cleanup ?? new System.Collections.Generic.List<string>();
+        _cleanup = cleanup ?? new List<string>();
         foreach (var p in parts)
         {
             for (int i = 0; i < p.PageCount; i++)
@@ -40,7 +43,7 @@ public sealed class CompositeDocument : IDocument
         if (_map.Count == 0)
         {
             Dispose();
-            throw new DocumentException("PAGE_RANGE_EMPTY", "no printable parts", null);
+            throw new DocumentException("PAGE_RANGE_EMPTY", "no printable parts");
         }
     }
 
@@ -50,9 +53,9 @@ public sealed class CompositeDocument : IDocument
 
     public byte[] RawData => null;
 
-    public System.Drawing.SizeF GetPageSize(int index) => _map[index].Doc.GetPageSize(_map[index].Index);
+    public SizeF GetPageSize(int index) => _map[index].Doc.GetPageSize(_map[index].Index);
 
-    public void Render(int index, IntPtr hdc, System.Drawing.RectangleF target) => _map[index].Doc.Render(_map[index].Index, hdc, target);
+    public void Render(int index, IntPtr hdc, RectangleF target) => _map[index].Doc.Render(_map[index].Index, hdc, target);
 
     /// <summary>
     /// Exposes which part and local page a global index comes from. The index is not range-checked
@@ -75,13 +78,13 @@ public sealed class CompositeDocument : IDocument
             // paths are still processed.
             try
             {
-                if (System.IO.Directory.Exists(t))
+                if (Directory.Exists(t))
                 {
-                    System.IO.Directory.Delete(t, true);
+                    Directory.Delete(t, true);
                 }
-                else if (System.IO.File.Exists(t))
+                else if (File.Exists(t))
                 {
-                    System.IO.File.Delete(t);
+                    File.Delete(t);
                 }
             }
             catch

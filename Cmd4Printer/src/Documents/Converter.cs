@@ -57,7 +57,7 @@ namespace Cmd4Printer.Documents
 
     internal static class ProcessRunner
     {
-        // stdout+stderr'i yedekli okur; timeout = kill (+ extra pid'ler) + TIMEOUT hatasi
+        // Reads stdout and stderr into buffers; on timeout kills the process (and the extra pids) and throws TIMEOUT.
         public static int Run(string exe, string args, int timeoutSec, CancellationToken ct, out string stdout, out string stderr,
             Action<string> onLine = null, Func<IEnumerable<int>> extraPidsToKill = null, string workDir = null)
         {
@@ -98,7 +98,7 @@ namespace Cmd4Printer.Documents
                 }
                 // The parameterless wait also blocks until the redirected output has been fully
                 // read, so the buffers are complete before they are copied.
-                p.WaitForExit(); // drain (timeout'suz)
+                p.WaitForExit(); // drain (no timeout)
                 stdout = outSb.ToString(); stderr = errSb.ToString();
                 return p.ExitCode;
             }
@@ -149,7 +149,7 @@ namespace Cmd4Printer.Documents
             string exe = Exe() ?? throw new DocumentException("ENGINE_MISSING", Messages.Get("engine.browser_missing"));
             // Quotes become %22 so the path or URL cannot end the quoted command-line argument
             // early.
-            string toLoad = PrepareSource(src, o).Replace("\"", "%22"); // URL/SVG/MHTML/sayfa kurali varsa gecici html
+            string toLoad = PrepareSource(src, o).Replace("\"", "%22"); // URL/SVG/MHTML, or a temp HTML file when a page rule applies
             // A fresh profile directory for each run keeps concurrent conversions from sharing
             // browser state.
             string userData = o.NewTempDir();
@@ -161,7 +161,7 @@ namespace Cmd4Printer.Documents
                 int timeout = o.TimeoutSeconds > 0 ? o.TimeoutSeconds : 60;
                 var sw = Stopwatch.StartNew();
                 string so, se; int code = ProcessRunner.Run(exe, args, timeout, o.Cancel, out so, out se);
-                // Surec bittikten sonra da PDF biraz gec tamamlanabilir.
+                // The PDF may be completed a little after the process has ended.
                 WaitForCompletePdf(pdf, Math.Max(5, timeout - (int)sw.Elapsed.TotalSeconds), o.Cancel);
                 // Success is judged by the output file alone, not by the browser's exit code.
                 if (!File.Exists(pdf) || new FileInfo(pdf).Length == 0)
@@ -194,7 +194,7 @@ namespace Cmd4Printer.Documents
                         }
                     }
                 }
-                catch (IOException) { } // Chrome henuz dosyanin tamamini yaziyor olabilir
+                catch (IOException) { } // Chrome may still be writing the file
                 Thread.Sleep(200);
             }
         }
@@ -203,7 +203,7 @@ namespace Cmd4Printer.Documents
         /// </summary>
         static string Last(string s) { var lines = (s ?? "").Trim().Split('\n'); return lines.Length > 0 ? lines[lines.Length - 1].Trim() : ""; }
 
-        // Kimlik bilgisi veya sayfa boyutu varsa HTML'i once cek, gecici dosyadan yukle
+        // With credentials or a page size, the HTML is fetched first and loaded from a temp file
         string PrepareSource(string src, OpenOptions o)
         {
             bool url = src.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || src.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
@@ -245,9 +245,9 @@ namespace Cmd4Printer.Documents
             // UTF-8 file written below.
             if (!Regex.IsMatch(content, "<meta[^>]+charset", RegexOptions.IgnoreCase))
                 content = content.Replace(inject, "<meta charset=\"utf-8\">" + inject);
-            string tmpBase = o.NewTempFile(".html");
-            File.WriteAllText(tmpBase, content, new UTF8Encoding(true));
-            return new Uri(tmpBase).AbsoluteUri;
+            string tempHtml = o.NewTempFile(".html");
+            File.WriteAllText(tempHtml, content, new UTF8Encoding(true));
+            return new Uri(tempHtml).AbsoluteUri;
         }
 
         public static string PageRule(OpenOptions o)
@@ -321,7 +321,7 @@ namespace Cmd4Printer.Documents
             {
                 // An empty fourth argument holds the password position so a flag still lands
                 // fifth.
-                args += " \"\""; // host bayraklari 5. pozisyonda
+                args += " \"\"";
             }
             if (flag != null) args += " " + flag;
             try
@@ -337,8 +337,8 @@ namespace Cmd4Printer.Documents
                     string err = so.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith("error:"))?.Substring(6) ?? se.Trim();
                     // Host exit code 3 means a password is required and 4 means the engine is
                     // missing; anything else, or a missing output file, counts as a failure.
-                    string idType = code == 3 ? "PASSWORD_REQUIRED" : code == 4 ? "ENGINE_MISSING" : "ENGINE_FAILED";
-                    throw new DocumentException(idType, err);
+                    string errorCode = code == 3 ? "PASSWORD_REQUIRED" : code == 4 ? "ENGINE_MISSING" : "ENGINE_FAILED";
+                    throw new DocumentException(errorCode, err);
                 }
                 return "Microsoft Office " + version;
             }

@@ -161,7 +161,7 @@ namespace Cmd4Printer.Documents
                     {
                         // Epub.ToHtmlFile is expected to place its output in its own directory;
                         // the whole directory is removed, not just the file.
-                        try { System.IO.Directory.Delete(System.IO.Path.GetDirectoryName(temp), true); } catch (Exception) { }
+                        try { Directory.Delete(Path.GetDirectoryName(temp), true); } catch (Exception) { }
                     }
                 }
                 case "word":
@@ -216,11 +216,11 @@ namespace Cmd4Printer.Documents
         /// <summary>Mail body and attachments as a composite document. Unreadable mail is CORRUPTED_FILE.</summary>
         static IDocument OpenEmail(string path, string ext, OpenOptions o)
         {
-            EmailContent m;
+            EmailContent mail;
             try
             {
                 if (ext == ".msg")
-                    m = EmailReader.ReadMsg(path, o);
+                    mail = EmailReader.ReadMsg(path, o);
                 else if (ext == ".emlx")
                 {
                     // EMLX: a leading byte-count line, then the EML message
@@ -230,47 +230,47 @@ namespace Cmd4Printer.Documents
                     int nl = Array.IndexOf(data, (byte)0x0A);
                     var tmp = o.NewTempFile(".eml");
                     File.WriteAllBytes(tmp, data.Skip(nl + 1).ToArray());
-                    try { m = EmailReader.ReadEml(tmp, o); } finally { TryDelete(tmp); }
+                    try { mail = EmailReader.ReadEml(tmp, o); } finally { TryDelete(tmp); }
                 }
                 else
-                    m = EmailReader.ReadEml(path, o);
+                    mail = EmailReader.ReadEml(path, o);
             }
             catch (DocumentException) { throw; }
             catch (Exception ex) { throw new DocumentException("CORRUPTED_FILE", ex.Message, ex); }
 
             // The directory holding the rendered mail body is owned by the composite and deleted
             // on failure or, through the composite, on dispose.
-            var dirs = new List<string> { Path.GetDirectoryName(m.HtmlFile) };
+            var dirs = new List<string> { Path.GetDirectoryName(mail.HtmlFile) };
             var docs = new List<IDocument>();
             var failed = new List<string>();
             IDocument body = null;
-            var jobs = new List<IDocument>();
+            var attachmentDocs = new List<IDocument>();
             try
             {
                 // With "only" the body is skipped and just attachments are printed.
                 body = o.Attachments == "only" ? null
-                    : Converted(new BrowserConverter(EngineFor("html", ".html", o)), m.HtmlFile, o, "email");
+                    : Converted(new BrowserConverter(EngineFor("html", ".html", o)), mail.HtmlFile, o, "email");
                 if (o.Attachments != "ignore")
-                    foreach (var a in m.Attachments)
+                    foreach (var attachment in mail.Attachments)
                     {
                         // Unsupported and failing attachments are recorded as part errors rather
                         // than aborting the mail, so one bad attachment still lets the rest print.
-                        if (!IsSupported(a, o.Aliases))
-                        { failed.Add(Path.GetFileName(a) + ": " + Messages.Fail("UNSUPPORTED_FORMAT")); continue; }
-                        try { jobs.Add(Open(a, o.Child())); }
-                        catch (DocumentException fe) { failed.Add(Path.GetFileName(a) + ": " + Messages.Fail(fe.Code)); }
+                        if (!IsSupported(attachment, o.Aliases))
+                        { failed.Add(Path.GetFileName(attachment) + ": " + Messages.Fail("UNSUPPORTED_FORMAT")); continue; }
+                        try { attachmentDocs.Add(Open(attachment, o.Child())); }
+                        catch (DocumentException fe) { failed.Add(Path.GetFileName(attachment) + ": " + Messages.Fail(fe.Code)); }
                     }
                 // "before" puts attachments first; every other value, including "after", puts the
                 // body first.
-                if (o.Attachments == "before") { docs.AddRange(jobs); if (body != null) docs.Add(body); }
-                else { if (body != null) docs.Add(body); docs.AddRange(jobs); }
+                if (o.Attachments == "before") { docs.AddRange(attachmentDocs); if (body != null) docs.Add(body); }
+                else { if (body != null) docs.Add(body); docs.AddRange(attachmentDocs); }
                 if (docs.Count == 0)
                     throw new DocumentException("PAGE_RANGE_EMPTY", "no attachments");
                 var c = new CompositeDocument("email", docs, dirs);
                 c.PartErrors.AddRange(failed);
                 return c;
             }
-            catch (Exception) { foreach (var d in jobs) d.Dispose(); body?.Dispose(); foreach (var d in dirs) try { Directory.Delete(d, true); } catch (Exception) { } throw; }
+            catch (Exception) { foreach (var d in attachmentDocs) d.Dispose(); body?.Dispose(); foreach (var d in dirs) try { Directory.Delete(d, true); } catch (Exception) { } throw; }
         }
 
         /// <summary>Files embedded in a PDF, placed before or after it, alone or ignored as the attachment option says.
@@ -292,7 +292,7 @@ namespace Cmd4Printer.Documents
             }
 
             string dir = o.NewTempDir();
-            var jobs = new List<IDocument>();
+            var attachmentDocs = new List<IDocument>();
             var failed = new List<string>();
             int n = 0;
             foreach (var (name, att) in atts)
@@ -305,14 +305,14 @@ namespace Cmd4Printer.Documents
                 File.WriteAllBytes(p, att);
                 if (!IsSupported(p, o.Aliases))
                 { failed.Add(safe + ": " + Messages.Fail("UNSUPPORTED_FORMAT")); continue; }
-                try { jobs.Add(Open(p, o.Child())); }
+                try { attachmentDocs.Add(Open(p, o.Child())); }
                 catch (DocumentException fe) { failed.Add(safe + ": " + Messages.Fail(fe.Code)); }
-                catch (Exception) { foreach (var d in jobs) d.Dispose(); pdf.Dispose(); BrowserConverter.TryDeleteDir(dir); throw; }
+                catch (Exception) { foreach (var d in attachmentDocs) d.Dispose(); pdf.Dispose(); BrowserConverter.TryDeleteDir(dir); throw; }
             }
             var docs = new List<IDocument>();
-            if (o.Attachments == "before") { docs.AddRange(jobs); docs.Add(pdf); }
-            else if (o.Attachments == "only") { docs.AddRange(jobs); pdf.Dispose(); }
-            else { docs.Add(pdf); docs.AddRange(jobs); }
+            if (o.Attachments == "before") { docs.AddRange(attachmentDocs); docs.Add(pdf); }
+            else if (o.Attachments == "only") { docs.AddRange(attachmentDocs); pdf.Dispose(); }
+            else { docs.Add(pdf); docs.AddRange(attachmentDocs); }
             if (docs.Count == 0)
             { BrowserConverter.TryDeleteDir(dir); throw new DocumentException("PAGE_RANGE_EMPTY", "no printable attachments"); }
             var c = new CompositeDocument("pdfium+attachments", docs, new List<string> { dir });
@@ -500,7 +500,7 @@ namespace Cmd4Printer.Documents
                 var page = _pag.GetPage(index);
                 // Separate x and y factors stretch the page to the exact bitmap size, even if its
                 // aspect ratio differs from the page's.
-                double sx = (double)pixelW / page.Size.Width, sy = (double)pixelH / page.Size.Height;
+                double sx = pixelW / page.Size.Width, sy = pixelH / page.Size.Height;
                 var dv = new System.Windows.Media.DrawingVisual();
                 using (var dc = dv.RenderOpen())
                 {

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using MimeKit;
-using MsgReader.Outlook;
 
 namespace Cmd4Printer.Documents
 {

@@ -61,14 +61,14 @@ namespace Cmd4Printer.Documents
             using (ms)
             using (img)
             {
-                int frames = 1;
+                int frameCount = 1;
                 if (img.FrameDimensionsList.Any(g => g == FrameDimension.Page.Guid))
-                    frames = Math.Max(1, img.GetFrameCount(FrameDimension.Page));
-                for (int i = 0; i < frames; i++)
+                    frameCount = Math.Max(1, img.GetFrameCount(FrameDimension.Page));
+                for (int i = 0; i < frameCount; i++)
                 {
                     // Selecting a frame is skipped for single-frame images, where some formats do
                     // not support it.
-                    if (frames > 1) img.SelectActiveFrame(FrameDimension.Page, i);
+                    if (frameCount > 1) img.SelectActiveFrame(FrameDimension.Page, i);
                     float dpiX = img.HorizontalResolution > 1 ? img.HorizontalResolution : 96f;
                     float dpiY = img.VerticalResolution > 1 ? img.VerticalResolution : 96f;
                     var bmp = new Bitmap(img.Width, img.Height, PixelFormat.Format32bppArgb);
@@ -93,9 +93,9 @@ namespace Cmd4Printer.Documents
             if (!src.PropertyIdList.Contains(0x0112)) return;   // OrientationTag
             var item = src.GetPropertyItem(0x0112);
             if (item.Value == null || item.Value.Length < 1) return;
-            int o = item.Value[0];
+            int orientation = item.Value[0];
             RotateFlipType t;
-            switch (o)
+            switch (orientation)
             {
                 case 2: t = RotateFlipType.RotateNoneFlipX; break;
                 case 3: t = RotateFlipType.Rotate180FlipNone; break;
@@ -109,7 +109,7 @@ namespace Cmd4Printer.Documents
             bmp.RotateFlip(t);
             // Orientations 5 to 8 exchange width and height, so the per-axis resolutions swap with
             // them.
-            if (o >= 5) { float f = dpiX; dpiX = dpiY; dpiY = f; }   // transposed axes swap points-per-pixel
+            if (orientation >= 5) { float f = dpiX; dpiX = dpiY; dpiY = f; }
         }
 
         public SizeF GetPageSize(int index) => _sizes[index];

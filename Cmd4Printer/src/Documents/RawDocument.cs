@@ -3,7 +3,7 @@ using System.Drawing;
 
 namespace Cmd4Printer.Documents
 {
-    // Yazici-yerel ham is akisi: sayfalara ayirmadan tek parca
+    // A printer-native raw job stream, passed on in one piece without splitting into pages.
     public sealed class RawDocument : IDocument
     {
         /// <summary>

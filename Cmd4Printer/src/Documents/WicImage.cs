@@ -1,4 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Windows.Media.Imaging;
 
 namespace Cmd4Printer.Documents;
 
@@ -12,14 +18,14 @@ public static class WicImage
     /// The source is normalised to Bgra32 first, so that one bulk copy matches the Format32bppArgb
     /// memory layout of the target bitmap.
     /// </summary>
-    public static System.Drawing.Bitmap ToBitmap(System.Windows.Media.Imaging.BitmapSource src)
+    public static Bitmap ToBitmap(BitmapSource src)
     {
-        var conv = new System.Windows.Media.Imaging.FormatConvertedBitmap(
+        var conv = new FormatConvertedBitmap(
             src, System.Windows.Media.PixelFormats.Bgra32, null, 0);
         int w = conv.PixelWidth, h = conv.PixelHeight;
-        var bmp = new System.Drawing.Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-        var data = bmp.LockBits(new System.Drawing.Rectangle(0, 0, w, h),
-            System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+        var bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb);
+        var data = bmp.LockBits(new Rectangle(0, 0, w, h),
+            ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
         // An empty rect copies the whole image. The buffer size is stride times height, so any row
         // padding in the GDI+ stride is respected.
         conv.CopyPixels(System.Windows.Int32Rect.Empty, data.Scan0, data.Stride * h, data.Stride);
@@ -37,22 +43,22 @@ public static class WicImage
     /// Returns one bitmap per frame, so multi-page formats such as TIFF give several pages. OnLoad
     /// decodes everything before the stream is disposed.
     /// </summary>
-    public static System.Collections.Generic.List<System.Drawing.Bitmap> Decode(byte[] data)
+    public static List<Bitmap> Decode(byte[] data)
     {
-        var list = new System.Collections.Generic.List<System.Drawing.Bitmap>();
-        using var ms = new System.IO.MemoryStream(data);
-        System.Windows.Media.Imaging.BitmapDecoder dec;
+        var list = new List<Bitmap>();
+        using var ms = new MemoryStream(data);
+        BitmapDecoder dec;
         try
         {
             // Any failure to find or start a codec is reported as a missing engine, with the
             // codec's own message appended.
-            dec = System.Windows.Media.Imaging.BitmapDecoder.Create(ms,
-                System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat,
-                System.Windows.Media.Imaging.BitmapCacheOption.OnLoad);
+            dec = BitmapDecoder.Create(ms,
+                BitmapCreateOptions.PreservePixelFormat,
+                BitmapCacheOption.OnLoad);
         }
         catch (Exception ex)
         {
-            throw new DocumentException("ENGINE_MISSING", Messages.Get("engine.codec_missing") + " (" + ex.Message + ")", null);
+            throw new DocumentException("ENGINE_MISSING", Messages.Get("engine.codec_missing") + " (" + ex.Message + ")");
         }
         foreach (var f in dec.Frames)
         {
@@ -66,14 +72,14 @@ public static class WicImage
     /// Decodes uncompressed (types 2 and 3) and run-length (types 10 and 11) TGA images without a
     /// colour map. Bit depth 8 is read as grey, 24 as BGR and 32 as BGRA.
     /// </summary>
-    public static System.Drawing.Bitmap DecodeTga(byte[] d)
+    public static Bitmap DecodeTga(byte[] d)
     {
         if (d.Length < 18)
         {
-            throw new DocumentException("CORRUPTED_FILE", "TGA header", null);
+            throw new DocumentException("CORRUPTED_FILE", "TGA header");
         }
 
-        int id = d[0];
+        int idLength = d[0];
         byte colorMap = d[1];
         int type = d[2];
         // Width and height are little-endian 16-bit values, so each is at most 65535.
@@ -81,18 +87,18 @@ public static class WicImage
         int bits = d[16], descriptor = d[17];
         if (colorMap != 0 || (type != 2 && type != 3 && type != 10 && type != 11) || w == 0 || h == 0)
         {
-            throw new DocumentException("UNSUPPORTED_FORMAT", "TGA type " + type, null);
+            throw new DocumentException("UNSUPPORTED_FORMAT", "TGA type " + type);
         }
 
         int bytes = bits / 8;
         if (bits != 8 && bits != 24 && bits != 32)
         {
-            throw new DocumentException("UNSUPPORTED_FORMAT", "TGA depth " + bits, null);
+            throw new DocumentException("UNSUPPORTED_FORMAT", "TGA depth " + bits);
         }
 
         // Pixel data starts after the 18-byte header and the image ID field, whose length is given
         // by byte 0.
-        int p = 18 + id;
+        int p = 18 + idLength;
         bool raw = type == 2 || type == 3;
         long pixels = (long)w * h;
         long avail = (long)d.Length - p;
@@ -101,7 +107,7 @@ public static class WicImage
         // what the file can produce.
         if (pixels * 4 > int.MaxValue || avail < 0 || (raw ? pixels * bytes > avail : pixels > avail * 128))
         {
-            throw new DocumentException("CORRUPTED_FILE", "TGA size", null);
+            throw new DocumentException("CORRUPTED_FILE", "TGA size");
         }
 
         var px = new byte[w * h * 4];
@@ -119,7 +125,7 @@ public static class WicImage
 
             if (at < 0 || (long)at + need > d.Length)
             {
-                throw new DocumentException("CORRUPTED_FILE", "TGA truncated", null);
+                throw new DocumentException("CORRUPTED_FILE", "TGA truncated");
             }
 
             byte r, g, b;
@@ -158,16 +164,16 @@ public static class WicImage
             {
                 if (p >= d.Length)
                 {
-                    throw new DocumentException("CORRUPTED_FILE", "TGA truncated", null);
+                    throw new DocumentException("CORRUPTED_FILE", "TGA truncated");
                 }
 
-                byte rh = d[p++];
+                byte packetHeader = d[p++];
                 // The low 7 bits hold the count minus one. For example, header 0x83 gives a run of
                 // 4.
-                int run = (rh & 127) + 1;
+                int run = (packetHeader & 127) + 1;
                 // With the high bit set, one pixel value is repeated for the whole run, so the
                 // read position advances only once. Otherwise the run is that many literal pixels.
-                if ((rh & 128) != 0)
+                if ((packetHeader & 128) != 0)
                 {
                     for (int k = 0; k < run; k++)
                     {
@@ -186,16 +192,16 @@ public static class WicImage
             }
         }
 
-        var bmp = new System.Drawing.Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-        var data = bmp.LockBits(new System.Drawing.Rectangle(0, 0, w, h),
-            System.Drawing.Imaging.ImageLockMode.WriteOnly, bmp.PixelFormat);
+        var bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb);
+        var data = bmp.LockBits(new Rectangle(0, 0, w, h),
+            ImageLockMode.WriteOnly, bmp.PixelFormat);
         // Descriptor bit 5 marks top-to-bottom storage. Without it the rows are stored bottom-up
         // and are flipped while copying.
         bool topDown = (descriptor & 0x20) != 0;
         for (int row = 0; row < h; row++)
         {
             int src = (topDown ? row : h - 1 - row) * w * 4;
-            System.Runtime.InteropServices.Marshal.Copy(px, src, data.Scan0 + (row * data.Stride), w * 4);
+            Marshal.Copy(px, src, data.Scan0 + (row * data.Stride), w * 4);
         }
 
         bmp.UnlockBits(data);
@@ -206,7 +212,7 @@ public static class WicImage
     /// Reads the flat composite image of an 8-bit Photoshop file in greyscale (mode 1) or RGB (mode
     /// 3). Version 2 files use 8-byte lengths in the places handled below.
     /// </summary>
-    public static System.Drawing.Bitmap DecodePsd(byte[] d)
+    public static Bitmap DecodePsd(byte[] d)
     {
         // All header fields are big-endian.
         int Be16(int i) => (d[i] << 8) | d[i + 1];
@@ -215,24 +221,24 @@ public static class WicImage
         {
             if (at < 0 || n < 0 || at + n > d.Length)
             {
-                throw new DocumentException("CORRUPTED_FILE", "PSD truncated", null);
+                throw new DocumentException("CORRUPTED_FILE", "PSD truncated");
             }
         }
 
         if (d.Length < 26 || d[0] != 0x38 || d[1] != 0x42 || d[2] != 0x50 || d[3] != 0x53)
         {
-            throw new DocumentException("CORRUPTED_FILE", "PSD signature", null);
+            throw new DocumentException("CORRUPTED_FILE", "PSD signature");
         }
 
         int version = Be16(4), channels = Be16(12), h = Be32(14), w = Be32(18), depth = Be16(22), mode = Be16(24);
         if (depth != 8 || (mode != 3 && mode != 1))
         {
-            throw new DocumentException("UNSUPPORTED_FORMAT", "PSD depth " + depth + " mode " + mode, null);
+            throw new DocumentException("UNSUPPORTED_FORMAT", "PSD depth " + depth + " mode " + mode);
         }
 
         if (channels < 1 || w <= 0 || h <= 0 || (long)w * h * 4 > int.MaxValue)
         {
-            throw new DocumentException("CORRUPTED_FILE", "PSD size", null);
+            throw new DocumentException("CORRUPTED_FILE", "PSD size");
         }
 
         // Two sections, each prefixed by a 4-byte length, are skipped. The unsigned cast keeps a
@@ -248,7 +254,7 @@ public static class WicImage
         // range. The Need checks that follow catch any remaining overrun.
         if (imageDataLen < 0 || imageDataLen > d.Length)
         {
-            throw new DocumentException("CORRUPTED_FILE", "PSD truncated", null);
+            throw new DocumentException("CORRUPTED_FILE", "PSD truncated");
         }
 
         pos += (version == 2 ? 8 : 4) + imageDataLen;
@@ -268,7 +274,7 @@ public static class WicImage
                 // Raw planes that are cut short leave their remaining bytes at zero instead of
                 // failing.
                 int n = Math.Max(0, Math.Min(w * h, d.Length - p));
-                System.Buffer.BlockCopy(d, p, plane[c], 0, n);
+                Buffer.BlockCopy(d, p, plane[c], 0, n);
                 p += n;
             }
         }
@@ -276,13 +282,13 @@ public static class WicImage
         {
             // Run-length data starts with a byte count for every row of every channel. Each count
             // is 2 bytes wide, or 4 in version 2.
-            int rl = version == 2 ? 4 : 2;
-            Need(p, (long)channels * h * rl);
+            int countSize = version == 2 ? 4 : 2;
+            Need(p, (long)channels * h * countSize);
             int[] counts = new int[channels * h];
             for (int i = 0; i < counts.Length; i++)
             {
-                counts[i] = rl == 2 ? Be16(p) : Be32(p);
-                p += rl;
+                counts[i] = countSize == 2 ? Be16(p) : Be32(p);
+                p += countSize;
             }
 
             for (int c = 0; c < planes; c++)
@@ -328,26 +334,26 @@ public static class WicImage
         }
         else
         {
-            throw new DocumentException("UNSUPPORTED_FORMAT", "PSD compression " + compression, null);
+            throw new DocumentException("UNSUPPORTED_FORMAT", "PSD compression " + compression);
         }
 
-        var bmp = new System.Drawing.Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
-        var data = bmp.LockBits(new System.Drawing.Rectangle(0, 0, w, h),
-            System.Drawing.Imaging.ImageLockMode.WriteOnly, bmp.PixelFormat);
-        var row2 = new byte[w * 4];
+        var bmp = new Bitmap(w, h, PixelFormat.Format32bppRgb);
+        var data = bmp.LockBits(new Rectangle(0, 0, w, h),
+            ImageLockMode.WriteOnly, bmp.PixelFormat);
+        var rowBuffer = new byte[w * 4];
         for (int y = 0; y < h; y++)
         {
             for (int x = 0; x < w; x++)
             {
                 int i = (y * w) + x;
-                byte gray = plane[0][i], r = planes == 3 ? plane[1][i] : gray, b = planes == 3 ? plane[2][i] : gray;
-                row2[x * 4] = b;
-                row2[(x * 4) + 1] = r;
-                row2[(x * 4) + 2] = gray;
-                row2[(x * 4) + 3] = 255;
+                byte r = plane[0][i], g = planes == 3 ? plane[1][i] : r, b = planes == 3 ? plane[2][i] : r;
+                rowBuffer[x * 4] = b;
+                rowBuffer[(x * 4) + 1] = g;
+                rowBuffer[(x * 4) + 2] = r;
+                rowBuffer[(x * 4) + 3] = 255;
             }
 
-            System.Runtime.InteropServices.Marshal.Copy(row2, 0, data.Scan0 + (y * data.Stride), row2.Length);
+            Marshal.Copy(rowBuffer, 0, data.Scan0 + (y * data.Stride), rowBuffer.Length);
         }
 
         bmp.UnlockBits(data);

@@ -68,7 +68,7 @@ namespace Cmd4Printer.Jobs
             try
             {
                 int prep = Prepare(sources, printerArg);
-                if (prep != 0)
+                if (prep != ExitCodes.Ok)
                 {
                     _r.ExitCode = prep;
                     // Finish also runs on preparation failure, so logs and result files are still
@@ -87,7 +87,7 @@ namespace Cmd4Printer.Jobs
             {
                 _r.Errors.Add(Messages.Format("err.internal", ex.Message));
                 _rep.Error(Messages.Format("err.internal", ex.ToString()));
-                _r.ExitCode = 1;
+                _r.ExitCode = ExitCodes.Internal;
             }
             finally
             {
@@ -113,12 +113,12 @@ namespace Cmd4Printer.Jobs
         // ---------- Prepare ----------
         private int Prepare(IList<string> sources, string printerArg)
         {
-            if (sources.Count == 0) return Fatal(2, Messages.Get("err.no_source"));
-            if (!PrinterCatalog.SpoolerRunning()) { _r.Fatal = "spooler"; return Fatal(3, Messages.Get("err.spooler_stopped")); }
+            if (sources.Count == 0) return Fatal(ExitCodes.Usage, Messages.Get("err.no_source"));
+            if (!PrinterCatalog.SpoolerRunning()) { _r.Fatal = "spooler"; return Fatal(ExitCodes.Environment, Messages.Get("err.spooler_stopped")); }
             _printer = string.IsNullOrWhiteSpace(printerArg) ? PrinterCatalog.DefaultPrinterName() : printerArg.Trim();
-            if (string.IsNullOrEmpty(_printer)) return Fatal(3, Messages.Get("err.no_default_printer"));
+            if (string.IsNullOrEmpty(_printer)) return Fatal(ExitCodes.Environment, Messages.Get("err.no_default_printer"));
             var pe = PrinterCatalog.Find(_printer);
-            if (pe == null) { _r.Fatal = "printer_not_found"; return Fatal(3, Messages.Format("err.printer_not_found", _printer)); }
+            if (pe == null) { _r.Fatal = "printer_not_found"; return Fatal(ExitCodes.Environment, Messages.Format("err.printer_not_found", _printer)); }
             _printer = pe.Name;
             _r.Printer = _printer;
 
@@ -129,18 +129,18 @@ namespace Cmd4Printer.Jobs
             // A prompting port with no output file would show a dialog. That is fatal when no one
             // can answer it.
             if (!_dry && pe.IsPromptPort && string.IsNullOrEmpty(_outputFile) && silent)
-                return Fatal(3, Messages.Format("err.prompt_port", _printer));
+                return Fatal(ExitCodes.Environment, Messages.Format("err.prompt_port", _printer));
 
             int wait = _s.Int("options", "printer_response_timeout");
             if (!_dry && wait > 0 && !WaitForPrinter(wait))
-                return Fatal(3, Messages.Format("err.printer_not_ready", _printer, wait));
+                return Fatal(ExitCodes.Environment, Messages.Format("err.printer_not_ready", _printer, wait));
 
             _copies = _s.Int("props", "copies");
             _collation = _s.Collation();
             _spjob = _s.Bool("props", "spjob");
             _pagesSpec = _s.Get("props", "pages");
             if (!PageRange.IsValidSyntax(_pagesSpec))
-                return Fatal(2, Messages.Format("err.invalid_value", "-props pages", _pagesSpec,
+                return Fatal(ExitCodes.Usage, Messages.Format("err.invalid_value", "-props pages", _pagesSpec,
                     "all | 1,3-5 | last | lastN", "cmd4printer.exe -src \"C:\\In\\*.pdf\" -prn \"Printer\" -props pages:1,3-5,last"));
             _orient = _s.Get("props", "orient");
             _revpo = _s.Get("props", "revpo");
@@ -203,7 +203,7 @@ namespace Cmd4Printer.Jobs
             if (_cover && _coverTemplate.StartsWith("@"))
             {
                 var cf = Environment.ExpandEnvironmentVariables(_coverTemplate.Substring(1).Trim('"'));
-                if (!File.Exists(cf)) return Fatal(2, Messages.Format("err.template_not_found", cf));
+                if (!File.Exists(cf)) return Fatal(ExitCodes.Usage, Messages.Format("err.template_not_found", cf));
             }
 
             var ps = new PrinterSettings { PrinterName = _printer };
@@ -225,23 +225,23 @@ namespace Cmd4Printer.Jobs
             if (!string.IsNullOrWhiteSpace(trayName))
             {
                 var t = FindTray(trayName);
-                if (t == null) return Fatal(3, TrayError(trayName));
+                if (t == null) return Fatal(ExitCodes.Environment, TrayError(trayName));
                 _dev.Tray = t;
             }
 
             foreach (var rule in SplitRules(_s.Get("props", "pssp")))
             {
                 var t = FindTray(rule.value);
-                if (t == null) return Fatal(3, TrayError(rule.value));
+                if (t == null) return Fatal(ExitCodes.Environment, TrayError(rule.value));
                 if (!PageRange.IsValidSyntax(rule.pages))
-                    return Fatal(2, Messages.Format("err.invalid_value", "-props pssp", rule.pages, "\"2,5-9=Drawer 1\"", "-props pssp:\"1=Drawer 1;2-last=Drawer 2\""));
+                    return Fatal(ExitCodes.Usage, Messages.Format("err.invalid_value", "-props pssp", rule.pages, "\"2,5-9=Drawer 1\"", "-props pssp:\"1=Drawer 1;2-last=Drawer 2\""));
                 _psspRules.Add((rule.pages, t));
             }
             foreach (var rule in SplitRules(_s.Get("props", "color_pages")))
             {
                 string v = rule.value.Trim().ToLowerInvariant();
                 if ((v != "color" && v != "grayscale") || !PageRange.IsValidSyntax(rule.pages))
-                    return Fatal(2, Messages.Format("err.invalid_value", "-props color_pages", rule.pages + "=" + rule.value, "<pages>=color|grayscale", "-props color_pages:\"1=color;2-last=grayscale\""));
+                    return Fatal(ExitCodes.Usage, Messages.Format("err.invalid_value", "-props color_pages", rule.pages + "=" + rule.value, "<pages>=color|grayscale", "-props color_pages:\"1=color;2-last=grayscale\""));
                 _colorRules.Add((rule.pages, v == "color"));
             }
 
@@ -254,7 +254,7 @@ namespace Cmd4Printer.Jobs
                 _fixedPaper = int.TryParse(_paperSpec, out pid)
                     ? _papers.FirstOrDefault(x => x.RawKind == pid)
                     : _papers.FirstOrDefault(x => string.Equals(x.PaperName, _paperSpec, StringComparison.OrdinalIgnoreCase));
-                if (_fixedPaper == null) return Fatal(3, Messages.Format("err.paper_not_found", _printer, _paperSpec));
+                if (_fixedPaper == null) return Fatal(ExitCodes.Environment, Messages.Format("err.paper_not_found", _printer, _paperSpec));
             }
 
             try { _maxDriverCopies = ps.MaximumCopies; } catch (Exception) { }
@@ -294,10 +294,10 @@ namespace Cmd4Printer.Jobs
                 if (op.Name == "watermark")
                 {
                     string bg = Environment.ExpandEnvironmentVariables(op.Get("image") ?? "").Trim('"');
-                    if (!File.Exists(bg)) return Fatal(2, Messages.Format("err.watermark_image", bg));
+                    if (!File.Exists(bg)) return Fatal(ExitCodes.Usage, Messages.Format("err.watermark_image", bg));
                 }
                 if (!PageRange.IsValidSyntax(op.Get("pages")))
-                    return Fatal(2, Messages.Format("err.invalid_value", "-oper " + op.Name + " pages", op.Get("pages"), "all | 1,3-5 | last", "-oper " + op.Name + " pages:1,3-5"));
+                    return Fatal(ExitCodes.Usage, Messages.Format("err.invalid_value", "-oper " + op.Name + " pages", op.Get("pages"), "all | 1,3-5 | last", "-oper " + op.Name + " pages:1,3-5"));
             }
 
             // ---------- expansion ----------
@@ -313,18 +313,18 @@ namespace Cmd4Printer.Jobs
                 if (pli.PresetError != null) it.Fail(pli.PresetError);
                 if (pli.PresetSkip != null) { it.Fail(pli.PresetSkip); it.State = ItemState.Skipped; }
             }
-            if (_r.Items.Count == 0) { _r.Fatal = "no_files"; return Fatal(3, Messages.Get("err.no_files")); }
+            if (_r.Items.Count == 0) { _r.Fatal = "no_files"; return Fatal(ExitCodes.Environment, Messages.Get("err.no_files")); }
             foreach (var it in _r.Items)
             {
                 PlanItem pl;
                 if (!_plan.TryGetValue(it.Index, out pl)) continue;
                 if (string.IsNullOrEmpty(pl.Printer)) continue;
                 if (_spjob) { Warn(Messages.Format("warn.printer_column_spjob", pl.Printer)); continue; }
-                var pe2 = PrinterCatalog.Find(pl.Printer);
-                if (pe2 == null) it.Fail("PRINTER_NOT_FOUND", pl.Printer);
-                else if (!string.Equals(pe2.Name, _printer, StringComparison.OrdinalIgnoreCase)) it.Printer = pe2.Name;
+                var itemPrinter = PrinterCatalog.Find(pl.Printer);
+                if (itemPrinter == null) it.Fail("PRINTER_NOT_FOUND", pl.Printer);
+                else if (!string.Equals(itemPrinter.Name, _printer, StringComparison.OrdinalIgnoreCase)) it.Printer = itemPrinter.Name;
             }
-            return 0;
+            return ExitCodes.Ok;
         }
 
         private float HtmlLength(string key)
@@ -728,7 +728,7 @@ namespace Cmd4Printer.Jobs
                     // A job may still hand copies to the driver only if run-wide emulation is off,
                     // the plan row asks for no copies of its own, and this chunk fits the driver
                     // maximum. Otherwise the sheets are repeated and the driver gets 1.
-                    bool emulate = cj > 1 && ((_emulateCopies) || p.Copies > 1 || cj > _maxDriverCopies);
+                    bool emulate = cj > 1 && (_emulateCopies || p.Copies > 1 || cj > _maxDriverCopies);
                     var ctx = Ctx(p.Item);
                     ctx.PartIndex = part + 1;
                     ctx.PartCount = parts.Count;
@@ -932,7 +932,7 @@ namespace Cmd4Printer.Jobs
                     // The timeout is measured from when the document was opened, so opening and
                     // rendering share one budget. Single-job mode passes no timing, so it has no
                     // per-sheet timeout.
-                    if (_timeout > 0 && timing != null && timing.Clock.Elapsed.TotalSeconds > _timeout) throw new TimeoutException2();
+                    if (_timeout > 0 && timing != null && timing.Clock.Elapsed.TotalSeconds > _timeout) throw new ItemTimeoutException();
                     var ss = SheetFor(sheet);
                     var m = gpj.BeginSheet(ss);
                     Imposer.Render(sheet, gpj.Hdc, m, _layout, _ignorePa);
@@ -957,7 +957,7 @@ namespace Cmd4Printer.Jobs
                 gpj?.Abort();
                 foreach (var it in items) { it.Fail("CANCELLED"); it.State = ItemState.Cancelled; it.JobId = null; }
             }
-            catch (TimeoutException2)
+            catch (ItemTimeoutException)
             {
                 gpj?.Abort();
                 foreach (var it in items) { it.Fail("TIMEOUT", _timeout + "s"); it.JobId = null; }
@@ -974,7 +974,7 @@ namespace Cmd4Printer.Jobs
             }
             return null;
         }
-        private sealed class TimeoutException2 : Exception { }
+        private sealed class ItemTimeoutException : Exception { }
 
         private string ServiceOutputFile(ItemResult naming, string fileBase)
         {
@@ -1012,8 +1012,7 @@ namespace Cmd4Printer.Jobs
             var job = new JobRecord { Name = name, OutputFile = ServiceOutputFile(naming, fileBase) };
             try
             {
-                string printer = _printer;
-                using (var gpj = new GdiPrintJob(printer, new DeviceSettings { Duplex = "simplex", Tray = _dev.Tray }))
+                using (var gpj = new GdiPrintJob(_printer, new DeviceSettings { Duplex = "simplex", Tray = _dev.Tray }))
                 {
                     var sheet = new Sheet { Slots = new[] { page } };
                     gpj.Start(name, job.OutputFile, SheetFor(sheet));

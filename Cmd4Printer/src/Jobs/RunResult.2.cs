@@ -56,10 +56,10 @@ namespace Cmd4Printer.Jobs
         {
             // Precedence is fixed by check order: a run holding Unknown, Cancelled and Failed
             // items exits 5, Cancelled outranks Failed, and an empty Items list exits 0.
-            if (Items.Any(i => i.State == ItemState.Unknown)) return 5;
-            if (Items.Any(i => i.State == ItemState.Cancelled)) return 6;
-            if (Items.Any(i => i.State == ItemState.Failed)) return 4;
-            return 0;
+            if (Items.Any(i => i.State == ItemState.Unknown)) return ExitCodes.Unconfirmed;
+            if (Items.Any(i => i.State == ItemState.Cancelled)) return ExitCodes.Cancelled;
+            if (Items.Any(i => i.State == ItemState.Failed)) return ExitCodes.FilesFailed;
+            return ExitCodes.Ok;
         }
     }
 }

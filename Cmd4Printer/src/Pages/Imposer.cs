@@ -96,19 +96,19 @@ namespace Cmd4Printer.Pages
             foreach (var sp in service) sheets.Add(new Sheet { Slots = new[] { sp } });
 
             // Top binding stacks the pair vertically (1×2); left and right place it side by side.
-            bool horiz = o.Binding == "top";
+            bool topBinding = o.Binding == "top";
             bool rtl = o.Binding == "right";
             for (int s = 0; s < total / 4; s++)
             {
                 // Front: first = total−1−2s, second = 2s ; back: first = 2s+1, second = total−2−2s.
-                var F = new[] { At(total - 1 - 2 * s), At(2 * s) };
-                var B = new[] { At(2 * s + 1), At(total - 2 - 2 * s) };
+                var front = new[] { At(total - 1 - 2 * s), At(2 * s) };
+                var back = new[] { At(2 * s + 1), At(total - 2 - 2 * s) };
                 // Right binding mirrors each side so the reading order runs right to left.
-                if (rtl) { Array.Reverse(F); Array.Reverse(B); }
-                foreach (var side in new[] { F, B })
+                if (rtl) { Array.Reverse(front); Array.Reverse(back); }
+                foreach (var side in new[] { front, back })
                     sheets.Add(new Sheet
                     {
-                        Slots = side, Cols = horiz ? 1 : 2, Rows = horiz ? 2 : 1,
+                        Slots = side, Cols = topBinding ? 1 : 2, Rows = topBinding ? 2 : 1,
                         Frame = o.Frame, GapXPct = o.GapX, GapYPct = o.GapY, Booklet = true,
                     });
             }

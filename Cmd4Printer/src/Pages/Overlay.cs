@@ -26,14 +26,14 @@ namespace Cmd4Printer.Pages
             // Offsets are percentages of the page, added after alignment.
             x += page.Width * Units.Num(op.Get("offx"), 0) / 100;
             y += page.Height * Units.Num(op.Get("offy"), 0) / 100;
-            float a = Units.Num(op.Get("angle"), 0);
+            float angle = Units.Num(op.Get("angle"), 0);
             // Positive angles turn clockwise in GDI+; "ccw" flips the sign.
-            if (op.Get("direction") == "ccw") a = -a;
+            if (op.Get("direction") == "ccw") angle = -angle;
             var st = g.Save();
             // Rotation is about the centre of the box, so the text stays anchored at its aligned
             // position.
             g.TranslateTransform(x + box.Width / 2, y + box.Height / 2);
-            if (Math.Abs(a) > 0.01f) g.RotateTransform(a);
+            if (Math.Abs(angle) > 0.01f) g.RotateTransform(angle);
             draw(new RectangleF(-box.Width / 2, -box.Height / 2, box.Width, box.Height));
             // The saved state is restored so transforms do not build up across overlays.
             g.Restore(st);
@@ -57,7 +57,7 @@ namespace Cmd4Printer.Pages
                 PrinterName = _ctx.PrinterName, RunId = _ctx.RunId,
                 PageNo = p.PageNo, PageCount = p.PageCount,     // per output page
             };
-            string text = Macros.MacroEngine.Expand(_op.Get("text"), ctx, null);
+            string text = MacroEngine.Expand(_op.Get("text"), ctx, null);
             // An empty expansion draws nothing, including no background or border.
             if (string.IsNullOrEmpty(text)) return;
             float pt = Units.Num(_op.Get("fontsize"), 12);

@@ -46,11 +46,11 @@ namespace Cmd4Printer.Pages
         public static PaperSize MatchPaper(SizeF sizePt, IEnumerable<PaperSize> papers)
         {
             // PaperSize measures in hundredths of an inch.
-            float a = Math.Min(sizePt.Width, sizePt.Height) / 72f * 100f, b = Math.Max(sizePt.Width, sizePt.Height) / 72f * 100f;
+            float shortSide = Math.Min(sizePt.Width, sizePt.Height) / 72f * 100f, longSide = Math.Max(sizePt.Width, sizePt.Height) / 72f * 100f;
             PaperSize best = null; float bestDiff = float.MaxValue;
             foreach (var p in papers)
             {
-                float d = Math.Abs(Math.Min(p.Width, p.Height) - a) + Math.Abs(Math.Max(p.Width, p.Height) - b);
+                float d = Math.Abs(Math.Min(p.Width, p.Height) - shortSide) + Math.Abs(Math.Max(p.Width, p.Height) - longSide);
                 if (d < bestDiff) { bestDiff = d; best = p; }
             }
             return best;

@@ -40,12 +40,12 @@ namespace Cmd4Printer.Pages
             // A document with no pages always yields an empty list, whatever the spec.
             if (pageCount <= 0) return result;
             if (string.IsNullOrWhiteSpace(spec) || spec.Trim().Equals("all", System.StringComparison.OrdinalIgnoreCase))
-                return System.Linq.Enumerable.Range(0, pageCount).ToList();
+                return Enumerable.Range(0, pageCount).ToList();
             foreach (string part in spec.Split(new[] { ',', ';' }, System.StringSplitOptions.RemoveEmptyEntries))
             {
                 string p = part.Trim();
                 // A dash at index 0 is never taken as the range separator.
-                int dash = p.Length > 1 ? p.IndexOf('-', 1) : -1; // keep "last-2" intact
+                int dash = p.Length > 1 ? p.IndexOf('-', 1) : -1;
                 if (dash > 0)
                 {
                     int from = Ref(p.Substring(0, dash), pageCount), to = Ref(p.Substring(dash + 1), pageCount);

@@ -16,12 +16,12 @@ namespace Cmd4Printer.Pages
             if (op.Get("direction") == "ccw") angle = -angle;
             if (angle < 0) angle += 360;
             // After normalising, a full turn is a no-op and the page is returned as is.
-            if (System.Math.Abs(angle) < 0.01f) return p;
-            if (p is DocPage dp && dp.CanRotateVector && System.Math.Abs(angle % 90) < 0.01f)
+            if (Math.Abs(angle) < 0.01f) return p;
+            if (p is DocPage dp && dp.CanRotateVector && Math.Abs(angle % 90) < 0.01f)
             {
                 // Quarter turns accumulate on the page itself and wrap at 4; the same object is
                 // returned.
-                dp.QuarterTurns = (dp.QuarterTurns + (int)System.Math.Round(angle / 90)) % 4;
+                dp.QuarterTurns = (dp.QuarterTurns + (int)Math.Round(angle / 90)) % 4;
                 return dp;
             }
             return Raster(p, angle, ColorParser.Parse(op.Get("color"), Color.White), dpi);
@@ -30,17 +30,17 @@ namespace Cmd4Printer.Pages
         public static PageBase Raster(PageBase p, float angleCw, Color bg, int dpi)
         {
             SizeF s = p.Size;
-            double rad = angleCw * System.Math.PI / 180.0;
-            float cos = (float)System.Math.Abs(System.Math.Cos(rad)), sin = (float)System.Math.Abs(System.Math.Sin(rad));
+            double rad = angleCw * Math.PI / 180.0;
+            float cos = (float)Math.Abs(Math.Cos(rad)), sin = (float)Math.Abs(Math.Sin(rad));
             // The rotated bounding box: a 600x800 page at 90 degrees becomes 800x600, at 45
             // degrees about 989x989.
-            var nb = new SizeF(s.Width * cos + s.Height * sin, s.Width * sin + s.Height * cos);
+            var rotatedSize = new SizeF(s.Width * cos + s.Height * sin, s.Width * sin + s.Height * cos);
             // The cap is computed on the rotated box, which is larger than the page for non-right
             // angles.
-            dpi = CapDpi(nb, dpi);
+            dpi = CapDpi(rotatedSize, dpi);
             using (var src = p.RasterizeAtDpi(dpi, grayscale: false))
             {
-                int w = (int)System.Math.Ceiling(nb.Width / 72f * dpi), h = (int)System.Math.Ceiling(nb.Height / 72f * dpi);
+                int w = (int)Math.Ceiling(rotatedSize.Width / 72f * dpi), h = (int)Math.Ceiling(rotatedSize.Height / 72f * dpi);
                 var bmp = new Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
                 using (var g = Graphics.FromImage(bmp))
                 {
@@ -52,7 +52,7 @@ namespace Cmd4Printer.Pages
                     g.RotateTransform(angleCw);
                     g.DrawImage(src, -src.Width / 2f, -src.Height / 2f, src.Width, src.Height);
                 }
-                return new RasterPage(bmp, nb, p);
+                return new RasterPage(bmp, rotatedSize, p);
             }
         }
 
@@ -67,7 +67,7 @@ namespace Cmd4Printer.Pages
             if (pixels <= 6.0e7) return dpi;
             // Pixel count grows with the square of DPI, hence the square root: a page at 120
             // million pixels has its DPI scaled by about 0.707.
-            return System.Math.Max(72, (int)(dpi * System.Math.Sqrt(6.0e7 / pixels)));
+            return Math.Max(72, (int)(dpi * Math.Sqrt(6.0e7 / pixels)));
         }
     }
 }

@@ -17,10 +17,10 @@ namespace Cmd4Printer.Pages
         /// A4 in points (1/72 inch), used when no size is passed.
         /// </summary>
         public static readonly SizeF A4 = new SizeF(595.28f, 841.89f);
-        readonly System.Action<Graphics, RectangleF, float> _paint; // (graphics, printable, mmScale)
+        readonly Action<Graphics, RectangleF, float> _paint; // (graphics, printable, device pixels per point)
         readonly SizeF _size;
 
-        public ServicePage(System.Action<Graphics, RectangleF, float> paint, SizeF? size = null)
+        public ServicePage(Action<Graphics, RectangleF, float> paint, SizeF? size = null)
         { _paint = paint; _size = size ?? A4; IsService = true; }
 
         public override SizeF Size => _size;
@@ -28,7 +28,7 @@ namespace Cmd4Printer.Pages
         /// <summary>
         /// Drawing is in device pixels, with the target rectangle as the printable area.
         /// </summary>
-        public override void Draw(System.IntPtr hdc, RectangleF t)
+        public override void Draw(IntPtr hdc, RectangleF t)
         {
             using (var g = Graphics.FromHdc(hdc))
             {
@@ -47,7 +47,7 @@ namespace Cmd4Printer.Pages
         {
             // The font is picked per string so text in scripts the UI font lacks can still render;
             // the size is kept at least 1 pixel.
-            using (var f = new Font(TextOverlay.FontFor(UiFont, s ?? ""), System.Math.Max(1, px), st, GraphicsUnit.Pixel))
+            using (var f = new Font(TextOverlay.FontFor(UiFont, s ?? ""), Math.Max(1, px), st, GraphicsUnit.Pixel))
             using (var b = new SolidBrush(c ?? Color.Black))
             using (var sf = new StringFormat { Alignment = align, Trimming = StringTrimming.EllipsisPath })
                 g.DrawString(s ?? "", f, b, r, sf);
@@ -165,28 +165,28 @@ namespace Cmd4Printer.Pages
             {
                 // One millimetre-to-pixel factor, from the width, serves both axes, so the page
                 // keeps the design's proportions.
-                float sx = r.Width / d.WidthMm;
+                float pxPerMm = r.Width / d.WidthMm;
                 foreach (var el in d.Elements)
                 {
                     // Each element's translation and rotation are undone by restoring this state
                     // after it, so elements never affect each other.
                     var st = g.Save();
-                    float left = r.X + el.X * sx, top = r.Y + el.Y * sx;
+                    float left = r.X + el.X * pxPerMm, top = r.Y + el.Y * pxPerMm;
                     g.TranslateTransform(left, top);
-                    if (System.Math.Abs(el.Rotation) > 0.01f) g.RotateTransform(el.Rotation);
+                    if (Math.Abs(el.Rotation) > 0.01f) g.RotateTransform(el.Rotation);
                     // Opacity is clamped to 0..100 percent and mapped to an alpha of 0..255.
-                    int alpha = (int)(255 * System.Math.Max(0, System.Math.Min(100, el.Opacity)) / 100f);
+                    int alpha = (int)(255 * Math.Max(0, Math.Min(100, el.Opacity)) / 100f);
                     if (el.Type == "image" && File.Exists(el.Path))
                     {
-                        using (System.Drawing.Image img = System.Drawing.Image.FromFile(el.Path))
-                        using (var attr = new System.Drawing.Imaging.ImageAttributes())
+                        using (Image img = Image.FromFile(el.Path))
+                        using (var attr = new ImageAttributes())
                         {
                             // The colour matrix scales only the image's alpha channel to apply the
                             // element opacity.
-                            attr.SetColorMatrix(new System.Drawing.Imaging.ColorMatrix { Matrix33 = alpha / 255f });
+                            attr.SetColorMatrix(new ColorMatrix { Matrix33 = alpha / 255f });
                             // A height of 0 keeps the image's aspect ratio from the given width.
-                            float w = el.Width * sx, h = el.Height > 0 ? el.Height * sx : w * img.Height / img.Width;
-                            g.DrawImage(img, new System.Drawing.Rectangle(0, 0, (int)w, (int)h), 0, 0, img.Width, img.Height,
+                            float w = el.Width * pxPerMm, h = el.Height > 0 ? el.Height * pxPerMm : w * img.Height / img.Width;
+                            g.DrawImage(img, new Rectangle(0, 0, (int)w, (int)h), 0, 0, img.Width, img.Height,
                                         GraphicsUnit.Pixel, attr);
                         }
                     }
@@ -196,12 +196,12 @@ namespace Cmd4Printer.Pages
                         Color col = ColorParser.Parse(el.Color, Color.Black);
                         var style = (el.Bold ? FontStyle.Bold : FontStyle.Regular) | (el.Italic ? FontStyle.Italic : FontStyle.Regular);
                         // The point size is multiplied by k to give pixels on the device.
-                        using (var f = new Font(TextOverlay.FontFor(el.Font, val), System.Math.Max(1, el.SizePt * k), style, GraphicsUnit.Pixel))
+                        using (var f = new Font(TextOverlay.FontFor(el.Font, val), Math.Max(1, el.SizePt * k), style, GraphicsUnit.Pixel))
                         using (var b = new SolidBrush(Color.FromArgb(alpha * col.A / 255, col)))
                         using (var sf = new StringFormat { Alignment = el.Align == "center" ? StringAlignment.Center : el.Align == "right" ? StringAlignment.Far : StringAlignment.Near })
                         {
                             // A width of 0 lets text use the full page width.
-                            float w = el.Width > 0 ? el.Width * sx : r.Width;
+                            float w = el.Width > 0 ? el.Width * pxPerMm : r.Width;
                             // The layout box is shifted so X is the left edge, centre or right
                             // edge of the text per alignment, matching the designer's "relative to
                             // X".
