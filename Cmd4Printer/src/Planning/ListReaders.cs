@@ -66,22 +66,22 @@ namespace Cmd4Printer.Planning
             var delim = new[] { ',', ';', '\t' }.OrderByDescending(c => firstLine.Count(x => x == c)).First();
             var cell = new StringBuilder();
             var row = new List<string>();
-            bool q = false;
+            bool inQuotes = false;
             for (int i = 0; i < text.Length; i++)
             {
                 var ch = text[i];
-                if (q)
+                if (inQuotes)
                 {
                     // Inside quotes a doubled quote is one literal quote; delimiters and line
                     // breaks are kept as cell text.
                     if (ch == '"' && i + 1 < text.Length && text[i + 1] == '"') { cell.Append('"'); i++; }
-                    else if (ch == '"') q = false;
+                    else if (ch == '"') inQuotes = false;
                     else cell.Append(ch);
                     continue;
                 }
                 // A quote opens quoting anywhere in a cell, not only at its start, and the quote
                 // characters are not kept.
-                if (ch == '"') { q = true; continue; }
+                if (ch == '"') { inQuotes = true; continue; }
                 if (ch == delim) { row.Add(cell.ToString()); cell.Clear(); continue; }
                 if (ch == '\n' || ch == '\r')
                 {
@@ -134,15 +134,15 @@ namespace Cmd4Printer.Planning
                     if (tgt != null) target = tgt.StartsWith("/") ? tgt.TrimStart('/') : "xl/" + tgt;
                 }
                 var sheetEntry = zip.GetEntry(target);
-                if (sheetEntry == null) throw new DocumentException("CORRUPTED_FILE", target, null);
+                if (sheetEntry == null) throw new DocumentException("CORRUPTED_FILE", target);
                 var rows = new List<List<string>>();
                 using (var s = sheetEntry.Open())
                 {
                     var sheetDoc = XDocument.Load(s);
-                    foreach (var rel in sheetDoc.Descendants(ns + "row"))
+                    foreach (var rowElement in sheetDoc.Descendants(ns + "row"))
                     {
                         var cells = new List<string>();
-                        foreach (var c in rel.Elements(ns + "c"))
+                        foreach (var c in rowElement.Elements(ns + "c"))
                         {
                             // Cells may be omitted from the XML, so gaps are padded with empty
                             // strings to keep column positions; cells without a reference go at

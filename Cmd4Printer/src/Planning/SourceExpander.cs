@@ -22,7 +22,7 @@ namespace Cmd4Printer.Planning
         private static extern int StrCmpLogicalW(string a, string b);
 
         /// <summary>Per-plan options the expander needs from the global scope.</summary>
-        [ThreadStatic] private static ExpandOptions _o;
+        [ThreadStatic] private static ExpandOptions _options;
 
         /// <summary>
         /// An empty source list returns an empty result. Sorting happens after every source is
@@ -35,7 +35,7 @@ namespace Cmd4Printer.Planning
             baseDir = baseDir ?? Environment.CurrentDirectory;
             // Kept per thread because the recursive helpers read it instead of taking it as a
             // parameter; each call overwrites the previous value on that thread.
-            _o = options ?? new ExpandOptions();
+            _options = options ?? new ExpandOptions();
             var r = new ExpansionResult();
             foreach (string raw in sources)
             {
@@ -46,7 +46,7 @@ namespace Cmd4Printer.Planning
                 // "@-" reads the list from standard input, and its relative paths resolve against
                 // baseDir rather than a list folder.
                 if (src == "@-")
-                    ExpandLines((_o.Stdin ?? Console.In).ReadToEnd(), baseDir, "stdin", r, scanSubfolders);
+                    ExpandLines((_options.Stdin ?? Console.In).ReadToEnd(), baseDir, "stdin", r, scanSubfolders);
                 else if (src.StartsWith("@"))
                     ExpandList(src.Substring(1), baseDir, r, scanSubfolders);
                 else if (DocumentFactory.IsUrl(src))
@@ -100,11 +100,11 @@ namespace Cmd4Printer.Planning
                 {
                     // Only counted as skipped; unsupported files in a folder never become plan
                     // items.
-                    if (!DocumentFactory.IsSupported(f, _o.Aliases)) { r.SkippedUnsupported++; continue; }
+                    if (!DocumentFactory.IsSupported(f, _options.Aliases)) { r.SkippedUnsupported++; continue; }
                     var item = new PlanItem { Path = f, Origin = origin };
                     // A file that is too new or still locked is not dropped: it is kept
                     // with a preset skip reason.
-                    if (_o.MinAgeSeconds > 0 && (DateTime.Now - File.GetLastWriteTime(f)).TotalSeconds < _o.MinAgeSeconds)
+                    if (_options.MinAgeSeconds > 0 && (DateTime.Now - File.GetLastWriteTime(f)).TotalSeconds < _options.MinAgeSeconds)
                         item.PresetSkip = "TOO_NEW";
                     else if (IsLocked(f))
                         item.PresetSkip = "LOCKED";
@@ -153,8 +153,8 @@ namespace Cmd4Printer.Planning
             {
                 List<List<string>> rows;
                 // Workbook and CSV lists share the document open options.
-                try { rows = ListReaders.ReadTable(full, _o.Open ?? new Documents.OpenOptions()); }
-                catch (Exception ex) { r.Items.Add(new PlanItem { Path = full, Origin = "@" + listPath, PresetError = (ex as Documents.DocumentException)?.Code ?? "CORRUPTED_FILE" }); return; }
+                try { rows = ListReaders.ReadTable(full, _options.Open ?? new OpenOptions()); }
+                catch (Exception ex) { r.Items.Add(new PlanItem { Path = full, Origin = "@" + listPath, PresetError = (ex as DocumentException)?.Code ?? "CORRUPTED_FILE" }); return; }
                 ExpandTable(rows, listDir, Path.GetFileName(full), r, recurse);
             }
             else if (ext == ".flist")
@@ -215,10 +215,10 @@ namespace Cmd4Printer.Planning
                 string l = raw.Trim().Trim('"').Trim();
                 // Lines starting with '#' or ';' are comments.
                 if (l.Length == 0 || l.StartsWith("#") || l.StartsWith(";")) continue;
-                string o = listName + ":" + line;
+                string origin = listName + ":" + line;
                 // Nested @lists are not followed; the row becomes an error item.
-                if (l.StartsWith("@")) r.Items.Add(new PlanItem { Path = l, Origin = o, PresetError = "UNSUPPORTED_FORMAT" });
-                else ExpandPath(l, listDir, o, r, recurse, explicitFile: true);
+                if (l.StartsWith("@")) r.Items.Add(new PlanItem { Path = l, Origin = origin, PresetError = "UNSUPPORTED_FORMAT" });
+                else ExpandPath(l, listDir, origin, r, recurse, explicitFile: true);
             }
         }
 

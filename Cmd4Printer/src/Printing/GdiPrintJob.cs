@@ -50,7 +50,7 @@ namespace Cmd4Printer.Printing
         public int OffsetY;
     }
 
-    /// <summary>One GDI print job: StartDoc/StartPage/draw/EndPage/EndDoc (option C).</summary>
+    /// <summary>One GDI print job: StartDoc/StartPage/draw/EndPage/EndDoc.</summary>
     public sealed class GdiPrintJob : IDisposable
     {
         private readonly PrinterSettings _ps;
@@ -84,19 +84,19 @@ namespace Cmd4Printer.Printing
         /// </summary>
         private IntPtr BuildDevMode(SheetSettings s)
         {
-            var ps = (PageSettings)_ps.DefaultPageSettings.Clone();
+            var pageSettings = (PageSettings)_ps.DefaultPageSettings.Clone();
             // A colour choice on the sheet beats the device colour mode, and "asinprinter" keeps
             // the driver default.
-            if (s.Color.HasValue) ps.Color = s.Color.Value;
+            if (s.Color.HasValue) pageSettings.Color = s.Color.Value;
             else switch (_dev.Color)
             {
-                case "color": ps.Color = true; break;
-                case "grayscale": ps.Color = false; break;
+                case "color": pageSettings.Color = true; break;
+                case "grayscale": pageSettings.Color = false; break;
             }
-            if (s.Landscape.HasValue) ps.Landscape = s.Landscape.Value;
-            if (s.Paper != null) ps.PaperSize = s.Paper;
-            if (s.Tray != null) ps.PaperSource = s.Tray;
-            else if (_dev.Tray != null) ps.PaperSource = _dev.Tray;
+            if (s.Landscape.HasValue) pageSettings.Landscape = s.Landscape.Value;
+            if (s.Paper != null) pageSettings.PaperSize = s.Paper;
+            if (s.Tray != null) pageSettings.PaperSource = s.Tray;
+            else if (_dev.Tray != null) pageSettings.PaperSource = _dev.Tray;
             if (_dev.PrinterRes != "asinprinter" && !string.IsNullOrEmpty(_dev.PrinterRes))
             {
                 // Any value other than draft, low or medium maps to High.
@@ -105,11 +105,11 @@ namespace Cmd4Printer.Printing
                     : _dev.PrinterRes == "medium" ? PrinterResolutionKind.Medium : PrinterResolutionKind.High;
                 var r = _ps.PrinterResolutions.Cast<PrinterResolution>().FirstOrDefault(x => x.Kind == kind);
                 // If the printer lists no resolution of that kind, the default resolution is kept.
-                if (r != null) ps.PrinterResolution = r;
+                if (r != null) pageSettings.PrinterResolution = r;
             }
             // GetHdevmode returns a global handle that is copied into the DC by CreateDC or
             // ResetDC before being freed.
-            return _ps.GetHdevmode(ps);
+            return _ps.GetHdevmode(pageSettings);
         }
 
         public void Start(string docName, string outputFile, SheetSettings first)

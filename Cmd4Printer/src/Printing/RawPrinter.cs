@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 
 namespace Cmd4Printer.Printing
 {
-    /// <summary>RAW spooled print (option L): OpenPrinter/StartDocPrinter("RAW")/WritePrinter.</summary>
+    /// <summary>RAW spooled print: OpenPrinter/StartDocPrinter("RAW")/WritePrinter.</summary>
     public static class RawPrinter
     {
         /// <summary>

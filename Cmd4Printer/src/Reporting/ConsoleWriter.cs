@@ -37,11 +37,10 @@ namespace Cmd4Printer.Reporting
 
         public ConsoleWriter()
         {
-            int m;
             // GetConsoleMode fails on a redirected handle, so success means a real console. stdout
             // and stderr are checked separately because either can be redirected alone.
-            IsTty = GetConsoleMode(_out, out m);
-            _errTty = GetConsoleMode(_err, out m);
+            IsTty = GetConsoleMode(_out, out _);
+            _errTty = GetConsoleMode(_err, out _);
         }
         private readonly bool _errTty;
 
@@ -62,8 +61,7 @@ namespace Cmd4Printer.Reporting
                     // The previous colour is restored after each write so one coloured line does
                     // not tint later output.
                     if (c) { prev = Console.ForegroundColor; Console.ForegroundColor = color.Value; }
-                    int written;
-                    WriteConsoleW(err ? _err : _out, s, s.Length, out written, IntPtr.Zero);
+                    WriteConsoleW(err ? _err : _out, s, s.Length, out _, IntPtr.Zero);
                     if (c) Console.ForegroundColor = prev;
                     return;
                 }
@@ -81,8 +79,7 @@ namespace Cmd4Printer.Reporting
         /// <summary>Write a serialized object as JSON without console decoration.</summary>
         public static void WriteJson(object o)
         {
-            var w = new ConsoleWriter();
-            w.Line(Newtonsoft.Json.JsonConvert.SerializeObject(o, Newtonsoft.Json.Formatting.Indented));
+            new ConsoleWriter().Line(Newtonsoft.Json.JsonConvert.SerializeObject(o, Newtonsoft.Json.Formatting.Indented));
         }
     }
 }

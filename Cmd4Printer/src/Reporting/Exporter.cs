@@ -73,8 +73,8 @@ namespace Cmd4Printer.Reporting
                 sb.AppendLine(p.Name + " | driver " + p.Driver + " | port " + p.Port + " | " + p.StatusText + (p.IsDefault ? " | default" : ""));
             sb.AppendLine();
             sb.AppendLine("[Engines]");
-            foreach (var g in EngineStatus.All())
-                sb.AppendLine(g.name + ": " + (g.ok ? "available" : "missing") + (string.IsNullOrEmpty(g.detail) ? "" : " (" + g.detail + ")"));
+            foreach (var engine in EngineStatus.All())
+                sb.AppendLine(engine.name + ": " + (engine.ok ? "available" : "missing") + (string.IsNullOrEmpty(engine.detail) ? "" : " (" + engine.detail + ")"));
             return sb.ToString();
         }
     }
@@ -87,9 +87,9 @@ namespace Cmd4Printer.Reporting
             yield return ("image / text / xps / cad dxf,plt / raw", true, "built-in");
             // The first Edge candidate that exists on disk wins. It stays null when none does, and
             // the engine is then reported missing.
-            var edge = Documents.BrowserConverter.Candidates("edge").FirstOrDefault(System.IO.File.Exists);
+            var edge = Documents.BrowserConverter.Candidates("edge").FirstOrDefault(File.Exists);
             // Chrome candidates count only if the path itself contains "chrome", case-insensitive.
-            var chrome = Documents.BrowserConverter.Candidates("chrome").FirstOrDefault(p => p.IndexOf("chrome", StringComparison.OrdinalIgnoreCase) >= 0 && System.IO.File.Exists(p));
+            var chrome = Documents.BrowserConverter.Candidates("chrome").FirstOrDefault(p => p.IndexOf("chrome", StringComparison.OrdinalIgnoreCase) >= 0 && File.Exists(p));
             yield return ("html, url, md, epub, svg, email (edge)", edge != null, edge);
             yield return ("html … (chrome)", chrome != null, chrome);
             foreach (var app in new[] { "word", "excel", "powerpoint", "visio", "publisher" })

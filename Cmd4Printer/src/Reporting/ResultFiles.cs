@@ -18,9 +18,9 @@ namespace Cmd4Printer.Reporting
             Directory.CreateDirectory(dir);
             // Skipped and cancelled files count as unprinted along with failures, so the list can
             // feed a rerun.
-            var failed = r.Items.Where(i => i.State == ItemState.Failed || i.State == ItemState.Skipped || i.State == ItemState.Cancelled)
+            var unprinted = r.Items.Where(i => i.State == ItemState.Failed || i.State == ItemState.Skipped || i.State == ItemState.Cancelled)
                                 .Select(i => i.Source);
-            File.WriteAllLines(path, failed, Utf8);
+            File.WriteAllLines(path, unprinted, Utf8);
             // unconfirmed items are NOT "unprinted" -- they may have printed; keep them out so nobody reprints them.
             var unknown = r.Items.Where(i => i.State == ItemState.Unknown).Select(i => i.Source).ToList();
             // The sibling name swaps the extension, e.g. "out/left.txt" becomes
