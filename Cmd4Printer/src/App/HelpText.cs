@@ -138,7 +138,7 @@ namespace Cmd4Printer.App
             else sb.AppendLine((english ? "License: trial (a report page is printed after each print session)" : "许可证：试用版（每次打印结束时附加一张报告页）") + (lic.Problem == null ? "" : " — " + lic.Problem));
             // Each engine is marked [+] or [-] according to the flag paired with its name.
             foreach (var engine in EngineStatus.All())
-                sb.AppendLine("  " + (engine.Item2 ? "[+] " : "[-] ") + engine.Item1);
+                sb.AppendLine("  " + (engine.ok ? "[+] " : "[-] ") + engine.name);
             return sb.ToString();
         }
     }
