@@ -95,7 +95,7 @@ namespace Cmd4Printer.App
                 foreach (var e in errors) Fail(e);
                 // In JSON mode, errors also produce a minimal result object, so callers always get
                 // JSON back.
-                if (jsonOut) WriteJson(new RunResult { RunId = RunResult.NewRunId(), Mode = "error", Warnings = warnings, Errors = errors, ExitCode = ExitCodes.Usage });
+                if (jsonOut) ConsoleWriter.WriteJson(new RunResult { RunId = RunResult.NewRunId(), Mode = "error", Warnings = warnings, Errors = errors, ExitCode = ExitCodes.Usage });
                 return ExitCodes.Usage;
             }
 
@@ -155,7 +155,7 @@ namespace Cmd4Printer.App
                     foreach (var it in result.Items) Out.Line(Newtonsoft.Json.JsonConvert.SerializeObject(new { type = "item", it }));
                     Out.Line(Newtonsoft.Json.JsonConvert.SerializeObject(new { type = "summary", result.RunId, result.Counts, result.ExitCode }));
                 }
-                else WriteJson(result);
+                else ConsoleWriter.WriteJson(result);
             }
             return result.ExitCode;
         }
@@ -197,11 +197,6 @@ namespace Cmd4Printer.App
             // item was still submitted.
             if (r.ExitCode == ExitCodes.FilesFailed) return r.Items.Any(i => i.State == ItemState.Submitted) ? 1399091269 : 1097101381;
             return r.ExitCode;
-        }
-
-        private static void WriteJson(object o)
-        {
-            Out.Line(Newtonsoft.Json.JsonConvert.SerializeObject(o, Newtonsoft.Json.Formatting.Indented));
         }
 
         private static int RunCmdLines(string path, CancellationToken ct, bool json)
